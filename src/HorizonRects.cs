@@ -11,8 +11,8 @@ namespace BravaNix.Horizons;
 public sealed class HorizonRects
 {
     public const int Width=1024,Stride=12,QuadBytes=4*4,Margin=1<<14;
-    readonly Dictionary<ulong,int> indices;
-    readonly List<ulong> rects;
+    readonly Dictionary<ulong,int> indices=new(){[0]=0};
+    readonly List<ulong> rects=[0];
     public bool Changed{get;private set;}
     public void Clear()
     {
