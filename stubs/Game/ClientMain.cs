@@ -113,6 +113,13 @@ namespace Vintagestory.Client.NoObf
             foreach (var size in new[] { (1920, 1080), (1920, 1080) })
                 Api.Render.FrameBuffers.Add(Platform.CreateFramebuffer(new FramebufferAttrs("frame", size.Item1, size.Item2)
                 { Attachments = [new() { AttachmentType = EnumFramebufferAttachment.DepthAttachment, Texture = new() { Width = size.Item1, Height = size.Item2 } }] }));
+            Api.Render.DefaultFrustumCuller.ViewDistanceSq = ClientSettings.ViewDistance * ClientSettings.ViewDistance;
+            var fakesolid = new ShaderProgram(
+                "#version 330 core\nlayout(location=0) in vec3 vertexPosition;\nlayout(location=1) in vec4 vertexColor;\nuniform vec3 origin;\nuniform mat4 projectionMatrix;\nuniform mat4 modelViewMatrix;\nout vec4 color;\n" +
+                "void main() { color = vertexColor; gl_Position = projectionMatrix * modelViewMatrix * vec4(vertexPosition + origin, 1.0); }\n",
+                "#version 330 core\nin vec4 color;\nuniform vec4 colorIn;\nout vec4 outColor;\nvoid main() { outColor = color * colorIn; }\n") { PassName = "fakesolid" };
+            fakesolid.Compile();
+            Api.Shader.SetProgram(EnumShaderProgram.Fakesolid, fakesolid);
             player.Entity.Pos.X = heightmap.SizeX / 2.0;
             player.Entity.Pos.Z = heightmap.SizeZ / 2.0;
             player.Entity.Pos.Y = Math.Max(heightmap.HeightAt(player.Entity.Pos.X, player.Entity.Pos.Z), Heightmap.SeaLevel) + 1;

@@ -1,0 +1,46 @@
+using Vintagestory.Server;
+
+namespace AegisHorizons.Tests;
+
+/// <summary>A game session with the mod on a small heightmap in a temporary data folder.</summary>
+public sealed class TestGame : IDisposable
+{
+    public readonly string Folder = Path.Combine( Path.GetTempPath(), "aegis-game-" + Guid.NewGuid().ToString( "N" ) );
+    public readonly StringWriter Output = new();
+    public readonly GameSession Session;
+    public string Settings => Path.Combine( Folder, "ModConfig", "aegishorizons.json" );
+
+    /// <summary>A 32×32 heightmap at 32 blocks per pixel: a hill in the middle, sea in one corner.</summary>
+    public static string WriteWorld( string folder, int raise = 0 )
+    {
+        var values = Enumerable.Range( 0, 32 * 32 ).Select( i =>
+        {
+            int x = i % 32, z = i / 32;
+            return Math.Clamp( 120 + raise + ( int )( 60 * Math.Exp( -( ( x - 16 ) * ( x - 16 ) + ( z - 16 ) * ( z - 16 ) ) / 40.0 ) ) - ( x + z < 12 ? 30 : 0 ), 1, 255 );
+        } );
+        var path = Path.Combine( folder, $"world{raise}.pgm" );
+        File.WriteAllText( path, "P2\n32 32\n255\n" + string.Join( ' ', values ) + "\n" );
+        return path;
+    }
+
+    public TestGame( string settings = null, params string[] mods )
+    {
+        Directory.CreateDirectory( Path.Combine( Folder, "ModConfig" ) );
+        if( settings != null ) File.WriteAllText( Settings, settings );
+        Session = new GameSession( WriteWorld( Folder ), 32, Folder, mods, Output );
+    }
+
+    /// <summary>Runs typed lines and returns what the game printed meanwhile.</summary>
+    public string Run( params string[] lines )
+    {
+        var start = Output.ToString().Length;
+        foreach( var line in lines ) Session.Execute( line );
+        return Output.ToString()[start..];
+    }
+
+    public void Dispose()
+    {
+        Session.Dispose();
+        Directory.Delete( Folder, true );
+    }
+}
