@@ -54,7 +54,7 @@ public sealed class SessionTests
     [Fact]
     public void GhostchunksKeepsTheClientInactive()
     {
-        using var game = new TestGame( null, "ghostchunks" );
+        using var game = new TestGame( mods: ["ghostchunks"] );
         Assert.Contains( "stays inactive because GhostChunks is installed", game.Output.ToString() );
         game.Run( "run 2.5" );
         Assert.Equal( 0, ( ( NetworkChannel )game.Session.Api.Network.GetChannel( HorizonProtocol.Channel ) ).PacketsSent );

@@ -5,7 +5,8 @@ namespace AegisHorizons.Tests;
 /// <summary>A game session with the mod on a small heightmap in a temporary data folder.</summary>
 public sealed class TestGame : IDisposable
 {
-    public readonly string Folder = Path.Combine( Path.GetTempPath(), "aegis-game-" + Guid.NewGuid().ToString( "N" ) );
+    public readonly string Folder;
+    readonly bool owned;
     public readonly StringWriter Output = new();
     public readonly GameSession Session;
     public string Settings => Path.Combine( Folder, "ModConfig", "aegishorizons.json" );
@@ -23,11 +24,14 @@ public sealed class TestGame : IDisposable
         return path;
     }
 
-    public TestGame( string settings = null, params string[] mods )
+    /// <summary>A folder given by the caller is kept, so a second game can start on the same data.</summary>
+    public TestGame( string settings = null, string[] mods = null, string folder = null )
     {
+        owned = folder == null;
+        Folder = folder ?? Path.Combine( Path.GetTempPath(), "aegis-game-" + Guid.NewGuid().ToString( "N" ) );
         Directory.CreateDirectory( Path.Combine( Folder, "ModConfig" ) );
         if( settings != null ) File.WriteAllText( Settings, settings );
-        Session = new GameSession( WriteWorld( Folder ), 32, Folder, mods, Output );
+        Session = new GameSession( WriteWorld( Folder ), 32, Folder, mods ?? [], Output );
     }
 
     /// <summary>Runs typed lines and returns what the game printed meanwhile.</summary>
@@ -41,6 +45,6 @@ public sealed class TestGame : IDisposable
     public void Dispose()
     {
         Session.Dispose();
-        Directory.Delete( Folder, true );
+        if( owned ) Directory.Delete( Folder, true );
     }
 }

@@ -51,13 +51,13 @@ namespace Vintagestory.Server
                 case "gui": gui(); break;
                 case "set": set(words[1], words[2]); break;
                 case "tutorial": tutorial(); break;
-                case "link": output.WriteLine(Api.FollowLink(words[1]) ? "" : "No handler for " + words[1]); break;
+                case "link": if (!Api.FollowLink(words[1])) output.WriteLine("No handler for " + words[1]); break;
                 case "reload": reload(words[1]); break;
                 case "world":
                     var world = Heightmap.Load(words[1], BlocksPerPixel);
                     Server.Enqueue(() => Server.Horizons.World = world);
                     break;
-                case "quit": Dispose(); return false;
+                case "quit": Dispose(); output.WriteLine("after unload: " + projection); return false;
                 default: output.WriteLine("Unknown input: " + words[0]); break;
             }
             return true;
@@ -81,25 +81,32 @@ namespace Vintagestory.Server
         void stats()
         {
             foreach (var ((stage, framebuffer), count) in GlStandIn.Draws.OrderBy(d => d.Key.Stage))
-                output.WriteLine($"draws {stage} framebuffer {framebuffer}: {count.Calls} calls, {count.Triangles} triangles");
+                output.WriteLine($"draws {stage} framebuffer {framebuffer} ({label(framebuffer)}, viewport {count.Viewport.Width}x{count.Viewport.Height}): {count.Calls} calls, {count.Triangles} triangles");
             output.WriteLine($"gl errors: {GlStandIn.Errors.Count}" + string.Concat(GlStandIn.Errors.Take(5).Select(e => $" {e.Function}=0x{e.Code:X}")));
-            output.WriteLine($"far plane: {Client.MainCamera.ZFar}; frustum view distance: {Math.Sqrt(Api.Render.DefaultFrustumCuller.ViewDistanceSq):0}");
+            output.WriteLine(projection);
+            output.WriteLine($"tile requests at the server: served {Server.Horizons.Served}, unchanged {Server.Horizons.Unchanged}, cancelled {Server.Horizons.Cancelled}");
+            output.WriteLine("chunk shaders viewDistance: " + string.Join(", ", (Client.WorldMap.Shaders ?? []).Select(s => $"{s.PassName} {s.Uniforms.GetValueOrDefault("viewDistance")}")));
+            output.WriteLine(Api.ModLoader.GetModSystem<WeatherSystemClient>()?.Describe());
             GlStandIn.Reset();
         }
+
+        string projection => $"far plane: {Client.MainCamera.ZFar}; frustum view distance: {Math.Sqrt(Api.Render.DefaultFrustumCuller.ViewDistanceSq):0}";
+
+        /// <summary>The game's framebuffers by name (EnumFrameBuffer), 0 for none; others are the mod's own.</summary>
+        string label(int framebuffer) => framebuffer == 0 ? "none" : Api.Render.FrameBuffers.FindIndex(f => f.FboId == framebuffer) is var i and >= 0 ? ((EnumFrameBuffer)i).ToString() : "mod's";
 
         IEnumerable<GuiComposer> composers => Api.Gui.OpenedGuis.Select(dialog => dialog.SingleComposer).Where(c => c != null);
 
         void gui()
         {
             if (!composers.Any()) output.WriteLine("No dialog open.");
-            foreach (var element in composers.SelectMany(c => c.Elements))
+            foreach (var element in composers.SelectMany(c => c.Elements).Where(e => e.Text != null || e.Key != null))
                 output.WriteLine(element switch
                 {
                     GuiElementSwitch toggle => $"switch {toggle.Key}: {(toggle.On ? "on" : "off")}",
                     GuiElementSlider slider => $"slider {slider.Key}: {slider.Value}{slider.Unit} ({slider.Min}..{slider.Max} step {slider.Step})",
-                    _ when element.Text != null => $"{element.Kind}: {element.Text}",
-                    _ => null,
-                } ?? "");
+                    _ => $"{element.Kind}: {element.Text}",
+                });
         }
 
         void set(string control, string value)
