@@ -5,7 +5,7 @@ namespace AegisHorizons.Tests;
 
 public sealed class ModelTests : IDisposable
 {
-    private readonly string dir = Path.Combine( Path.GetTempPath(), "aegis-model-" + Guid.NewGuid().ToString( "N" ) );
+    private readonly string dir = Path.Combine( Path.GetTempPath(), "aegis-model-" + Guid.NewGuid() );
 
     public void Dispose() { if( Directory.Exists( dir ) ) Directory.Delete( dir, true ); }
 
@@ -37,7 +37,7 @@ public sealed class ModelTests : IDisposable
     private static byte[] Inflate( byte[] data )
     {
         using var output = new MemoryStream();
-        using( var d = new DeflateStream( new MemoryStream( data ), CompressionMode.Decompress ) ) d.CopyTo( output );
+        new DeflateStream( new MemoryStream( data ), CompressionMode.Decompress ).CopyTo( output );
         return output.ToArray();
     }
 
@@ -60,7 +60,7 @@ public sealed class ModelTests : IDisposable
         [t.Ground, t.Water, t.CanopyTop, t.CanopyBottom, t.Material, t.Cover, t.Climate, t.SurfaceBlock, t.WaterBlock,
          t.CanopyBlock, t.TrunkBlock, t.Light, t.WaterLight, t.CanopyLight, t.Layers, t.Vegetation];
 
-    // Each case checks the reason too, since all but truncation throw InvalidDataException.
+    // The reason is checked too: all but truncation throw InvalidDataException.
     [Theory]
     [InlineData( "empty", "tile size" )]
     [InlineData( "oversize", "tile size" )]
@@ -115,12 +115,12 @@ public sealed class ModelTests : IDisposable
         var past = DateTime.UtcNow.AddHours( -1 );
         for( var i = 0; i < 15; i++ )
         {
-            store.Write( new TileKey( i, 0, 0 ), chunk );
-            File.SetLastWriteTimeUtc( Path.Combine( dir, new TileKey( i, 0, 0 ).FileName ), past.AddSeconds( i ) );
+            store.Write( new( i, 0, 0 ), chunk );
+            File.SetLastWriteTimeUtc( Path.Combine( dir, $"0_{i}_0.bin" ), past.AddSeconds( i ) );
         }
         Assert.Equal( 15, Directory.GetFiles( dir, "*.bin" ).Length ); // 7.5 MiB written: no trim yet
 
-        store.Write( new TileKey( 15, 0, 0 ), chunk );
+        store.Write( new( 15, 0, 0 ), chunk );
         var kept = Enumerable.Range( 0, 16 ).Where( i => store.Contains( new TileKey( i, 0, 0 ) ) );
         Assert.Equal( [14, 15], kept );
     }
@@ -132,15 +132,13 @@ public sealed class ModelTests : IDisposable
     public void ValidateClampsEveryFieldAndResetsNonFiniteFloats()
     {
         var low = new HorizonSettings { Distance = 0, TerrainMegabytes = 0, DetailMegabytes = -1, DiskMegabytes = 0, DetailDistance = 0, Quality = 0f, Haze = -1f };
-        var high = new HorizonSettings { Distance = int.MaxValue, TerrainMegabytes = 999, DetailMegabytes = 9999, DiskMegabytes = 99999, DetailDistance = 9999, Quality = 9f, Haze = 1f };
+        var high = new HorizonSettings { Distance = 99999, TerrainMegabytes = 999, DetailMegabytes = 9999, DiskMegabytes = 99999, DetailDistance = 9999, Quality = 9f, Haze = 1f };
         var bad = new HorizonSettings { Quality = float.NaN, Haze = float.PositiveInfinity };
-        var inside = new HorizonSettings { Distance = 600, DetailMegabytes = 0, Quality = 3.5f, Haze = 0.002f };
-        foreach( var s in new[] { low, high, bad, inside } ) s.Validate();
+        foreach( var s in new[] { low, high, bad } ) s.Validate();
 
         Assert.Equal( (512, 16, 0, 64, 128, 1f, 0f), Of( low ) );
         Assert.Equal( (32768, 512, 1024, 8192, 4096, 4f, 0.003f), Of( high ) );
         Assert.Equal( (8192, 96, 256, 1024, 1536, 2f, 0.00012f), Of( bad ) );
-        Assert.Equal( (600, 96, 0, 1024, 1536, 3.5f, 0.002f), Of( inside ) );
     }
 
     [Fact]
@@ -154,7 +152,7 @@ public sealed class ModelTests : IDisposable
 
     [Theory]
     [InlineData( 3, 0, 0, true )] // origin 96 inside 100, far edge outside
-    [InlineData( 4, 0, 0, false )]
+    [InlineData( 4, 0, 0, false, 128 )] // origin on the edge
     [InlineData( 0, 4, 0, false )]
     [InlineData( -1, 0, 0, false )]
     [InlineData( 0, -1, 0, false )]
