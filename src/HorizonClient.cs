@@ -139,7 +139,7 @@ public sealed class HorizonClient : IRenderer {
         // Mesh capture is only set up when the conflicting mod is absent. Start() then stays
         // inactive if that mod is present.
         if(!api.ModLoader.IsModEnabled("ghostchunks")){
-            try{capture=new ChunkMeshCapture();}catch(Exception error){api.Logger.Warning("[Aegis Horizons] Mesh retention unavailable: {0}",error.Message);}
+            try{capture=new ChunkMeshCapture{Enabled=settings.Enabled&&settings.DetailMegabytes>0};}catch(Exception error){api.Logger.Warning("[Aegis Horizons] Mesh retention unavailable: {0}",error.Message);}
         }
     }
     public void Start() {
