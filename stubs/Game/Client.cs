@@ -14,7 +14,7 @@ using Vintagestory.GameContent;
 namespace Vintagestory.API.Client
 {
     public enum EnumRenderStage { Before, Opaque, OIT, ShadowFar, AfterOIT }
-    public enum EnumFrameBuffer { Primary, LiquidDepth }
+    public enum EnumFrameBuffer { Primary, LiquidDepth, ShadowmapFar }
     public enum EnumShaderProgram { Standard, Fakesolid }
     public enum GlKeys { A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
     public enum HotkeyType { CharacterControls, GUIOrOtherControls }
@@ -345,6 +345,14 @@ namespace Vintagestory.API.Client
             ShaderUniforms.ZFar = view.ZFar;
         }
 
+        /// <summary>The shadow pass's matrices: an orthographic box of ±range around the camera, seen from the sun.</summary>
+        public void SetShadowView(Vec3f sun, float range)
+        {
+            CurrentProjectionMatrix = toArray(Matrix4x4.CreateOrthographic(2 * range, 2 * range, 0, 4 * range));
+            var up = Math.Abs(sun.Y) > 0.99f ? Vector3.UnitX : Vector3.UnitY;
+            CurrentModelviewMatrix = toArray(Matrix4x4.CreateLookAt(new Vector3(sun.X, sun.Y, sun.Z) * 2 * range, Vector3.Zero, up));
+        }
+
         /// <summary>The camera sits at the origin looking along yaw and pitch; the model-view is that rotation.</summary>
         public void SetCamera(double yaw, double pitch)
         {
@@ -367,7 +375,7 @@ namespace Vintagestory.API.Client
         public void GlToggleBlend(bool on) => capability(0x0BE2, on);
         public void GlEnableCullFace() => capability(0x0B44, true);
         public void GlDisableCullFace() => capability(0x0B44, false);
-        public void GlViewport(int x, int y, int width, int height) => Viewport = [x, y, width, height];
+        public void GlViewport(int x, int y, int width, int height) { Viewport = [x, y, width, height]; GlStandIn.Viewport = (width, height); }
 
         public void LoadOrUpdateTextureFromRgba(int[] rgba, bool linearMag, int clampMode, ref LoadedTexture intoTexture)
         {

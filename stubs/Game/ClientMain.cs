@@ -110,7 +110,8 @@ namespace Vintagestory.Client.NoObf
             Calendar = new GameCalendar(() => Api.ElapsedMilliseconds);
             Seed = BitConverter.ToInt32(Convert.FromHexString(heightmap.WorldId[..8]));
             createBlocks();
-            foreach (var size in new[] { (1920, 1080), (1920, 1080) })
+            // Primary, LiquidDepth (half size) and the far shadow map, in EnumFrameBuffer order.
+            foreach (var size in new[] { (1920, 1080), (960, 540), (1024, 1024) })
                 Api.Render.FrameBuffers.Add(Platform.CreateFramebuffer(new FramebufferAttrs("frame", size.Item1, size.Item2)
                 { Attachments = [new() { AttachmentType = EnumFramebufferAttachment.DepthAttachment, Texture = new() { Width = size.Item1, Height = size.Item2 } }] }));
             Api.Render.DefaultFrustumCuller.ViewDistanceSq = ClientSettings.ViewDistance * ClientSettings.ViewDistance;
@@ -202,11 +203,23 @@ namespace Vintagestory.Client.NoObf
             Api.Render.SetCamera(pos.Yaw, pos.Pitch);
             Api.Render.Reset3DProjection();
             updateSun();
+            // Stages draw into Primary, as left by the stage before; the shadow stage draws into the
+            // far shadow map from the sun and then gives back Primary and the camera's matrices.
+            Platform.CurrentFrameBuffer = Api.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
             foreach (var stage in Enum.GetValues<EnumRenderStage>())
             {
                 GlStandIn.Stage = stage.ToString();
-                Platform.CurrentFrameBuffer = stage == EnumRenderStage.ShadowFar ? null : Api.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
+                if (stage == EnumRenderStage.ShadowFar)
+                {
+                    if (ClientSettings.ShadowMapQuality == 0) continue;
+                    Platform.CurrentFrameBuffer = Api.Render.FrameBuffers[(int)EnumFrameBuffer.ShadowmapFar];
+                    Api.Render.SetShadowView(Api.Render.ShaderUniforms.LightPosition3D, Api.Render.ShaderUniforms.ShadowRangeFar);
+                }
                 Api.Event.Render(stage, deltaTime);
+                if (stage != EnumRenderStage.ShadowFar) continue;
+                Platform.CurrentFrameBuffer = Api.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];
+                Api.Render.Reset3DProjection();
+                Api.Render.SetCamera(pos.Yaw, pos.Pitch);
             }
         }
 

@@ -55,7 +55,7 @@ namespace Vintagestory.Client.NoObf
         public FrameBufferRef CurrentFrameBuffer
         {
             get => currentFrameBuffer;
-            set { currentFrameBuffer = value; GlStandIn.BindFramebuffer(value?.FboId ?? 0); }
+            set { currentFrameBuffer = value; GlStandIn.BindFramebuffer(value?.FboId ?? 0); if (value != null) render.GlViewport(0, 0, value.Width, value.Height); }
         }
         public int ClearedFrameBuffers;
         public int GetUniformLocation(ShaderProgram program, string uniformName) => program.UniformLocation(uniformName);

@@ -24,6 +24,8 @@ namespace Vintagestory.Server
         {
             this.output = output;
             BlocksPerPixel = blocksPerPixel;
+            // The GL figures are process-wide; a new session's stats start from nothing.
+            GlStandIn.Reset();
             var world = Heightmap.Load(heightmap, blocksPerPixel);
             Server = new ServerMain(world, [ModFolder]);
             Client = new ClientMain(world, Path.Combine(dataFolder, "ModConfig"), dataFolder);
@@ -84,7 +86,7 @@ namespace Vintagestory.Server
                 output.WriteLine($"draws {stage} framebuffer {framebuffer} ({label(framebuffer)}, viewport {count.Viewport.Width}x{count.Viewport.Height}): {count.Calls} calls, {count.Triangles} triangles");
             output.WriteLine($"gl errors: {GlStandIn.Errors.Count}" + string.Concat(GlStandIn.Errors.Take(5).Select(e => $" {e.Function}=0x{e.Code:X}")));
             output.WriteLine(projection);
-            output.WriteLine($"tile requests at the server: served {Server.Horizons.Served}, unchanged {Server.Horizons.Unchanged}, cancelled {Server.Horizons.Cancelled}");
+            output.WriteLine($"tile requests at the server: served {Server.Horizons.Served}, unchanged {Server.Horizons.Unchanged}, cancelled {Server.Horizons.Cancelled}, dropped {Server.Horizons.Dropped}");
             output.WriteLine("chunk shaders viewDistance: " + string.Join(", ", (Client.WorldMap.Shaders ?? []).Select(s => $"{s.PassName} {s.Uniforms.GetValueOrDefault("viewDistance")}")));
             output.WriteLine(Api.ModLoader.GetModSystem<WeatherSystemClient>()?.Describe());
             GlStandIn.Reset();

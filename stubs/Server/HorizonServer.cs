@@ -14,7 +14,7 @@ public sealed class HorizonServer
     readonly IServerNetworkChannel channel;
     readonly List<(IServerPlayer player, HorizonRequest request)> queue = [];
     public Heightmap World { get; set; }
-    public int Served, Cancelled, Unchanged;
+    public int Served, Cancelled, Unchanged, Dropped;
 
     public HorizonServer(IServerNetworkChannel channel, Heightmap world)
     {
@@ -39,7 +39,7 @@ public sealed class HorizonServer
             var (player, request) = queue[0];
             queue.RemoveAt(0);
             var key = new TileKey(request.X, request.Z, request.Level);
-            if (!key.Valid(World.SizeX, World.SizeZ)) continue;
+            if (!key.Valid(World.SizeX, World.SizeZ)) { Dropped++; continue; }
             var data = Build(key).Pack();
             var revision = HorizonProtocol.Revision(data);
             if (request.Revision == revision) { data = []; Unchanged++; } else Served++;

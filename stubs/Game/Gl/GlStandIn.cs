@@ -7,6 +7,8 @@ namespace Vintagestory.Client.NoObf;
 public sealed class GlDrawCount {
   public int Calls;
   public long Triangles;
+  /// <summary>The viewport at the last draw.</summary>
+  public (int Width, int Height) Viewport;
 }
 
 /// <summary>
@@ -36,6 +38,7 @@ public static unsafe class GlStandIn {
   public static readonly HashSet<int> Capabilities = new();
   public static string Stage { get; set; } = "None";
   public static int CurrentFramebuffer { get; private set; }
+  public static (int Width, int Height) Viewport { get; set; }
 
   /// <summary>Clears the errors and draw counts; objects stay.</summary>
   public static void Reset() {
@@ -135,12 +138,13 @@ public static unsafe class GlStandIn {
   public static void RecordError(int code, string function) => Errors.Add((code, function));
 
   static void count(int calls, long triangles) {
-    var key = (Stage, CurrentFramebuffer);
+    var key = (ShaderProgramBase.Current?.Uniforms.GetValueOrDefault("detailPass") is 1f ? Stage + " detail" : Stage, CurrentFramebuffer);
     if (!Draws.TryGetValue(key, out var counts)) {
       Draws[key] = counts = new GlDrawCount();
     }
     counts.Calls += calls;
     counts.Triangles += triangles;
+    counts.Viewport = Viewport;
   }
 
   /// <summary>Deleting 0 is ignored; deleting anything but a live object of the kind is an error.</summary>
