@@ -1,6 +1,6 @@
-// Stand-in for the game: the client program (ClientMain and its ICoreClientAPI), the network
-// channels between client and server, the heightmap world both sides read, and the server API
-// types. No window and no pixels: a frame runs tasks, ticks and the renderers by stage.
+// Stand-in for the game: the network channels between client and server (protobuf-net bytes, each
+// side handling messages on its own main thread), the heightmap world both sides read, and the
+// server API types.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
