@@ -331,8 +331,6 @@ namespace Vintagestory.API.Client
         public bool DepthMask = true;
         public int[] Viewport = new int[4];
         public List<FrameBufferRef> FrameBuffers = [];
-        /// <summary>Meshes drawn through RenderMesh since the last Reset of the GL counters.</summary>
-        public int RenderedMeshes;
         public RenderApi(Func<Camera> camera) => this.camera = camera;
         public IShaderProgram CurrentActiveShader => ShaderProgramBase.Current;
 
@@ -367,7 +365,7 @@ namespace Vintagestory.API.Client
         static float[] toArray(Matrix4x4 m) => [m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24, m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44];
 
         public MeshRef UploadMesh(MeshData data) => new(GlStandIn.UploadMesh(data.VerticesCount, data.IndicesCount), data.IndicesCount);
-        public void RenderMesh(MeshRef mesh) { GlStandIn.DrawMesh(mesh.Id); RenderedMeshes++; }
+        public void RenderMesh(MeshRef mesh) => GlStandIn.DrawMesh(mesh.Id);
         /// <summary>Capabilities live in the GL stand-in, where the mod's own GL calls see them too.</summary>
         static void capability(int cap, bool on) { if (on) GlStandIn.Capabilities.Add(cap); else GlStandIn.Capabilities.Remove(cap); }
         public void GLEnableDepthTest() => capability(0x0B71, true);

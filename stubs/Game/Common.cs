@@ -25,14 +25,11 @@ namespace Vintagestory.API.Common
     {
         [JsonProperty("modid")] public string ModID;
         [JsonProperty("version")] public string Version;
-        [JsonProperty("type")] public string Type;
-        [JsonProperty("side")] public string Side;
     }
 
     public sealed class Mod
     {
         public ModInfo Info;
-        public string Folder;
         public List<ModSystem> Systems = [];
     }
 
@@ -50,7 +47,7 @@ namespace Vintagestory.API.Common
         public Mod LoadMod(string folder)
         {
             var info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(Path.Combine(folder, "modinfo.json")));
-            var mod = new Mod { Info = info, Folder = folder };
+            var mod = new Mod { Info = info };
             foreach (var dll in Directory.GetFiles(folder, info.ModID + ".dll"))
             {
                 // A host that already references the mod gets the same assembly, not a second copy.
@@ -73,16 +70,12 @@ namespace Vintagestory.API.Common
 
     public sealed class Logger
     {
-        public readonly List<string> Lines = [];
         public event Action<string> Logged;
-        public void Warning(string format, params object[] args) => log("[Warning] " + string.Format(format, args));
-        public void Notification(string format, params object[] args) => log("[Notification] " + string.Format(format, args));
-        void log(string line) { lock (Lines) Lines.Add(line); Logged?.Invoke(line); }
+        public void Warning(string format, params object[] args) => Logged?.Invoke("[Warning] " + string.Format(format, args));
     }
 
     public sealed class Asset
     {
-        public AssetLocation Location;
         public string Path;
         public string ToText() => File.ReadAllText(Path);
         public T ToObject<T>() => JsonConvert.DeserializeObject<T>(ToText());
@@ -98,17 +91,16 @@ namespace Vintagestory.API.Common
         {
             if (!roots.TryGetValue(location.Domain, out var root)) return null;
             var path = System.IO.Path.Combine(root, location.Path);
-            return File.Exists(path) ? new Asset { Location = location, Path = path } : null;
+            return File.Exists(path) ? new Asset { Path = path } : null;
         }
         public Asset Get(AssetLocation location) => TryGet(location) ?? throw new FileNotFoundException("Asset not found: " + location);
     }
 
     public sealed class TextCommandResult
     {
-        public bool Ok;
         public string StatusMessage;
-        public static TextCommandResult Success(string message = "") => new() { Ok = true, StatusMessage = message };
-        public static TextCommandResult Error(string message) => new() { Ok = false, StatusMessage = message };
+        public static TextCommandResult Success(string message = "") => new() { StatusMessage = message };
+        public static TextCommandResult Error(string message) => new() { StatusMessage = message };
     }
 
     public enum EnumBlockMaterial { Soil, Gravel, Sand, Stone, Snow, Ice, Liquid, Leaves, Wood, Plant }

@@ -81,21 +81,19 @@ namespace Vintagestory.API.Client
     {
         public readonly string Name;
         public readonly List<GuiElement> Elements = [];
-        public bool Composed, Disposed;
-        public Action OnClose;
         public GuiComposer(string name) => Name = name;
         GuiComposer add(GuiElement element) { Elements.Add(element); return this; }
         public GuiComposer AddShadedDialogBG(ElementBounds bounds) => add(new GuiElement { Kind = "background", Bounds = bounds });
-        public GuiComposer AddDialogTitleBar(string text, Action onClose) { OnClose = onClose; return add(new GuiElement { Kind = "title", Text = text }); }
+        public GuiComposer AddDialogTitleBar(string text, Action onClose) => add(new GuiElement { Kind = "title", Text = text });
         public GuiComposer BeginChildElements(ElementBounds bounds) => this;
         public GuiComposer EndChildElements() => this;
         public GuiComposer AddStaticText(string text, CairoFont font, ElementBounds bounds) => add(new GuiElement { Kind = "text", Text = text, Bounds = bounds });
         public GuiComposer AddSwitch(Action<bool> onToggle, ElementBounds bounds, string key) => add(new GuiElementSwitch { Kind = "switch", Key = key, OnToggled = onToggle, Bounds = bounds });
         public GuiComposer AddSlider(Func<int, bool> onNewSliderValue, ElementBounds bounds, string key) => add(new GuiElementSlider { Kind = "slider", Key = key, OnNewValue = onNewSliderValue, Bounds = bounds });
-        public GuiComposer Compose() { Composed = true; return this; }
+        public GuiComposer Compose() => this;
         public GuiElementSwitch GetSwitch(string key) => Elements.OfType<GuiElementSwitch>().FirstOrDefault(e => e.Key == key);
         public GuiElementSlider GetSlider(string key) => Elements.OfType<GuiElementSlider>().FirstOrDefault(e => e.Key == key);
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 
     public sealed class GuiApi

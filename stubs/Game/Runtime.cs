@@ -36,7 +36,7 @@ namespace Vintagestory.Common
         readonly List<Type> types = [];
         readonly Dictionary<Type, Action<object>> handlers = [];
         public NetworkChannel Peer;
-        public int PacketsSent, PacketsReceived;
+        public int PacketsSent;
         public bool Connected => Peer != null && connected();
 
         public INetworkChannel RegisterMessageType<T>() { types.Add(typeof(T)); return this; }
@@ -59,7 +59,6 @@ namespace Vintagestory.Common
         {
             var type = types[index];
             var message = RuntimeTypeModel.Default.Deserialize(new MemoryStream(bytes), null, type);
-            PacketsReceived++;
             if (handlers.TryGetValue(type, out var handler)) handler(message);
         });
     }

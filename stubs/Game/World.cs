@@ -57,11 +57,10 @@ namespace Vintagestory.Client.NoObf
             get => currentFrameBuffer;
             set { currentFrameBuffer = value; GlStandIn.BindFramebuffer(value?.FboId ?? 0); if (value != null) render.GlViewport(0, 0, value.Width, value.Height); }
         }
-        public int ClearedFrameBuffers;
         public int GetUniformLocation(ShaderProgram program, string uniformName) => program.UniformLocation(uniformName);
         public void LoadFrameBuffer(EnumFrameBuffer framebuffer) => CurrentFrameBuffer = render.FrameBuffers[(int)framebuffer];
         public void UnloadFrameBuffer(EnumFrameBuffer framebuffer) => CurrentFrameBuffer = null;
-        public void ClearFrameBuffer(FrameBufferRef framebuffer, bool clearDepth = true) => ClearedFrameBuffers++;
+        public void ClearFrameBuffer(FrameBufferRef framebuffer, bool clearDepth = true) { }
         public FrameBufferRef CreateFramebuffer(FramebufferAttrs attrs)
         {
             var depth = attrs.Attachments.FirstOrDefault(a => a.AttachmentType == EnumFramebufferAttachment.DepthAttachment);

@@ -48,10 +48,7 @@ public static unsafe class GlStandIn {
 
   public static bool Exists(int id) => id != 0 && objects.ContainsKey(id);
   public static int ObjectCount => objects.Count - 1;
-  public static byte[] BufferBytes(int id) => get<Buffer>(id)?.Data;
   public static int BoundTexture(int unit, int target) => textures.GetValueOrDefault((unit, target));
-  public static int TextureParameter(int id, int name) => get<Texture>(id)?.Parameters.GetValueOrDefault(name) ?? 0;
-  public static (int Width, int Height) TextureSize(int id) => get<Texture>(id) is { } t ? (t.Width, t.Height) : (0, 0);
 
   public static int GenTexture(int width, int height) => add(new Texture { Target = texture2D, Width = width, Height = height });
 
