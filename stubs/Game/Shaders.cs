@@ -132,7 +132,6 @@ namespace Vintagestory.Client.NoObf {
   }
 
   public class ShaderProgramChunkliquiddepth : ShaderProgram {
-    public ShaderProgramChunkliquiddepth(AssetManager assets) : base(assets) { }
     public ShaderProgramChunkliquiddepth(string vertexSource, string fragmentSource) : base(vertexSource, fragmentSource) { }
 
     public float ViewDistance {
