@@ -237,8 +237,8 @@ public static class HorizonMesh
                                 var hash = treeHash(key.OriginX + (gridX - 1) * step, key.OriginZ + (gridZ - 1) * step);
                                 // The crown centre is shifted up to a quarter step each way, fixed
                                 // by world position.
-                                float cx = left + 0.5f + ((hash & 15) / 15f - 0.5f) * step * 0.5f;
-                                float cz = top + 0.5f + ((hash >> 4 & 15) / 15f - 0.5f) * step * 0.5f;
+                                float cx = left + step * 0.5f + ((hash & 15) / 15f - 0.5f) * step * 0.5f;
+                                float cz = top + step * 0.5f + ((hash >> 4 & 15) / 15f - 0.5f) * step * 0.5f;
                                 crown(meshFor(surface.Texture.atlasNumber, false, true), surface.Texture, tint, cx, cz, layer.Bottom, layer.Top, radius, layer.Light, backside ? surface.GetFace(BlockFacing.DOWN) : null);
                             }
                             else
