@@ -1,11 +1,4 @@
 using System;
-using System.Numerics;
-using System.Text.Json;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
 
 namespace BravaNix.Horizons;
 
