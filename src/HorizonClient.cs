@@ -135,7 +135,7 @@ public sealed class HorizonClient : IRenderer {
         this.api=api;this.settings=settings;
         channel=api.Network.GetChannel("aegishorizons");
         channel.SetMessageHandler<HorizonInfo>(receiveInfo).SetMessageHandler<HorizonResponse>(receiveTile);
-        coverageTexture=new(api,0,256,256);rectTexture=new(api,0,1024,1);
+        coverageTexture=new(api,0,256,256);rectTexture=new(api,0,HorizonRects.Width,1);
         // Mesh capture is only set up when the conflicting mod is absent. Start() then stays
         // inactive if that mod is present.
         if(!api.ModLoader.IsModEnabled("ghostchunks")){
@@ -707,13 +707,13 @@ public sealed class HorizonClient : IRenderer {
         try{
             // Estimate per mesh: vertices × stride, plus quads × index bytes, plus 16 per 64
             // vertices. Example: 4096 terrain vertices give 49152+16384+1024=66560 bytes.
-            int stride=detail?24:12;
-            int indexBytes=detail?4:16;
+            int stride=detail?HorizonSections.Stride:HorizonRects.Stride;
+            int indexBytes=detail?HorizonSections.QuadBytes:HorizonRects.QuadBytes;
             foreach(var part in parts){bounds=HorizonBounds.Include(bounds,part.Mesh.xyz,part.Mesh.VerticesCount);
                 // Custom floats are treated as alternate heights, so they widen the Y range.
                 if(part.Mesh.CustomFloats!=null&&bounds!=null){var raw=bounds.Value;var heights=part.Mesh.CustomFloats.Values.AsSpan(0,part.Mesh.VerticesCount);float low=raw.MinY,high=raw.MaxY;foreach(float height in heights){low=Math.Min(low,height);high=Math.Max(high,height);}bounds=new(raw.MinX,low,raw.MinZ,raw.MaxX,high,raw.MaxZ);}
                 var pools=poolsFor(detail,part.Atlas,part.Water,part.Foliage);var mesh=pools.Add(part.Mesh,x,y,z,size);result.Add(new(pools,mesh,part.Atlas,part.Water,part.Foliage));int vertexCount=mesh.Range.VertexEnd-mesh.Range.VertexStart;
-                bytes+=vertexCount*(long)stride+vertexCount/4*indexBytes+(vertexCount+64-1)/64*16;
+                bytes+=vertexCount*(long)stride+vertexCount/4*indexBytes+(vertexCount+HorizonPool.PageVertices-1)/HorizonPool.PageVertices*16;
             }
             // Tiles built against a parent grid start fully at the parent shape, with Morph 0.
             return new Tile(result,bytes){Updated=api.ElapsedMilliseconds,Bounds=bounds,Ground=ground,MorphSource=parentGround,Morph=parentGround==null?1:0};
@@ -778,7 +778,7 @@ public sealed class HorizonClient : IRenderer {
         // Nothing is drawn until updateCoverage has created the coverage texture.
         if(coverageTexture.TextureId==0)return;
         // The rect texture is recreated whenever its height changes.
-        if(rects.Changed){var pixels=rects.Pixels(out int height);if(rectTexture.Height!=height){rectTexture.Dispose();rectTexture=new(api,0,1024,height);}api.Render.LoadOrUpdateTextureFromRgba(pixels,false,0,ref rectTexture);}
+        if(rects.Changed){var pixels=rects.Pixels(out int height);if(rectTexture.Height!=height){rectTexture.Dispose();rectTexture=new(api,0,HorizonRects.Width,height);}api.Render.LoadOrUpdateTextureFromRgba(pixels,false,0,ref rectTexture);}
         if(stage==EnumRenderStage.Before)buildSunMap();
         // The active game shader is stopped and restored in finally.
         var game=api.Render.CurrentActiveShader;game?.Stop();var platform=((ClientMain)api.World).Platform;
@@ -859,7 +859,7 @@ public sealed class HorizonClient : IRenderer {
         shader.BindTexture2D("colorMapTexture",api.BlockTextureAtlas.AtlasTextures[0].TextureId,1);
         shader.BindTexture2D("coverageTexture",coverageTexture.TextureId,2);
         shader.BindTexture2D("rectTexture",rectTexture.TextureId,4);
-        shader.Uniform("horizonQuads",5);
+        shader.Uniform("horizonQuads",HorizonPools.PackedTextureUnit);
         shader.Uniform("horizonPages",6);
         if(shader==terrainShader)(shadows??=new(api)).Bind(shader,camera,shadowsEnabled);
     }

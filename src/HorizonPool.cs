@@ -52,13 +52,13 @@ public sealed class HorizonPool
         {
             // Non-section vertices are 12 bytes with 16 bytes per quad. Section vertices are 24
             // bytes with 4 bytes per quad.
-            stride=3*4;
-            quadBytes=4*4;
+            stride=HorizonRects.Stride;
+            quadBytes=HorizonRects.QuadBytes;
         }
         else
         {
-            stride=4*2+2*2+4+4+2*2;
-            quadBytes=4;
+            stride=HorizonSections.Stride;
+            quadBytes=HorizonSections.QuadBytes;
         }
         vertexArray=HorizonGl.GenVertexArray();
         vertexBuffer=HorizonGl.GenBuffer();
@@ -68,12 +68,12 @@ public sealed class HorizonPool
         if(sections) HorizonSections.SetAttributes();
         else
         {
-            HorizonGl.VertexAttribPointer(0,4,5123,false,stride,0);
+            HorizonGl.VertexAttribPointer(0,4,HorizonGl.UnsignedShort,false,stride,0);
             HorizonGl.VertexAttribPointer(1,4,HorizonGl.UnsignedByte,true,stride,8);
         }
         HorizonGl.BindVertexArray(0);
         HorizonGl.BindBuffer(HorizonGl.ArrayBuffer,0);
-        (quadTexture,quadBuffer)=HorizonGl.GenBufferTexture(sections?33334:HorizonGl.Rgba32ui,vertexCapacity/4*quadBytes);
+        (quadTexture,quadBuffer)=HorizonGl.GenBufferTexture(sections?HorizonGl.R32ui:HorizonGl.Rgba32ui,vertexCapacity/4*quadBytes);
         (pageTexture,pageBuffer)=HorizonGl.GenBufferTexture(HorizonGl.Rgba32f,vertexCapacity/PageVertices*16);
         sizes=new int[maxParts];
         offsets=new nint[maxParts];
@@ -215,7 +215,7 @@ public sealed class HorizonPools:IDisposable
     {
         // Section vertices use 1/1024-block units. Rect vertices use size/32768, so size 1024
         // gives 1/32.
-        var unit=sections?1/1024f:size/32768f;
+        var unit=sections?HorizonSections.Unit:size/32768f;
         var (vertices,quads)=rects==null?HorizonSections.Pack(mesh):rects.Pack(mesh,unit);
         foreach(var pool in pools)
         {
@@ -224,7 +224,7 @@ public sealed class HorizonPools:IDisposable
             if(added!=null) return new HorizonPoolMesh(pool,added);
         }
         // Vertex count from byte length: 24 bytes per section vertex, 12 otherwise.
-        var parts=vertices.Length/(sections?24:12);
+        var parts=vertices.Length/(sections?HorizonSections.Stride:HorizonRects.Stride);
         // A new pool holds at least this mesh, so its first TryAdd can only fail when maxParts is
         // 0.
         var created=new HorizonPool(x,y,z,Math.Max(vertexCapacity,parts),maxParts,sections);

@@ -51,11 +51,11 @@ public static class HorizonSections
     }
     public static void SetAttributes()
     {
-        HorizonGl.VertexAttribPointer(0,4,5123,false,Stride,0);
-        HorizonGl.VertexAttribPointer(1,2,5123,false,Stride,8);
+        HorizonGl.VertexAttribPointer(0,4,HorizonGl.UnsignedShort,false,Stride,0);
+        HorizonGl.VertexAttribPointer(1,2,HorizonGl.UnsignedShort,false,Stride,8);
         HorizonGl.VertexAttribPointer(2,4,HorizonGl.UnsignedByte,true,Stride,12);
         HorizonGl.VertexAttribIPointer(3,1,HorizonGl.Int,Stride,16);
-        HorizonGl.VertexAttribPointer(4,2,5123,false,Stride,20);
+        HorizonGl.VertexAttribPointer(4,2,HorizonGl.UnsignedShort,false,Stride,20);
     }
     public static (byte[] Vertices,byte[] Quads) Pack(MeshData mesh)
     {
