@@ -133,7 +133,7 @@ public sealed class HorizonClient : IRenderer {
 
     public HorizonClient(ICoreClientAPI api,HorizonSettings settings){
         this.api=api;this.settings=settings;
-        channel=api.Network.GetChannel("aegishorizons");
+        channel=api.Network.GetChannel(HorizonProtocol.Channel);
         channel.SetMessageHandler<HorizonInfo>(receiveInfo).SetMessageHandler<HorizonResponse>(receiveTile);
         coverageTexture=new(api,0,256,256);rectTexture=new(api,0,HorizonRects.Width,1);
         // Mesh capture is only set up when the conflicting mod is absent. Start() then stays
@@ -210,7 +210,7 @@ public sealed class HorizonClient : IRenderer {
     private void receiveInfo(HorizonInfo packet){
         // Only the first valid info packet is accepted. The world id becomes a directory name
         // below, so only exactly 64 hex digits pass.
-        bool invalid=!active||info!=null||packet.Version!=5||packet.World.Length!=64||packet.World.Any(c=>!char.IsAsciiHexDigit(c))||packet.SizeX<=0||packet.SizeZ<=0;
+        bool invalid=!active||info!=null||packet.Version!=HorizonProtocol.Version||packet.World.Length!=64||packet.World.Any(c=>!char.IsAsciiHexDigit(c))||packet.SizeX<=0||packet.SizeZ<=0;
         if(!invalid)invalid=packet.SizeY<32||packet.SizeY>8191;
         if(!invalid)invalid=packet.MaxDistance<512||packet.MaxDistance>32768;
         if(invalid)return;
@@ -245,7 +245,7 @@ public sealed class HorizonClient : IRenderer {
         var key=new TileKey(packet.X,packet.Z,packet.Level);
         // Replies for keys that are no longer pending (expired, cancelled, never asked) are
         // dropped, as are oversized or out-of-world ones.
-        if(!key.Valid(info.SizeX,info.SizeZ)||packet.Data.Length>524288||!pending.Remove(key))return;
+        if(!key.Valid(info.SizeX,info.SizeZ)||packet.Data.Length>HorizonProtocol.MaxPayload||!pending.Remove(key))return;
         // A matching non-zero revision means the server sees no change and sends no mesh data.
         // Only the timestamps and preview state are refreshed.
         if(tiles.TryGetValue(key,out var tile)&&packet.Revision!=0&&packet.Revision==tile.Revision){
@@ -278,7 +278,7 @@ public sealed class HorizonClient : IRenderer {
         var skyLight=ColorUtil.HsvToRgba(0,0,(int)(api.World.BlockLightLevels[0]*255),(int)(api.World.SunLightLevels[api.World.SunBrightness]*255));
         // The parent height grid is only used for steps above 1024 below root level. Later it can
         // drive the ground morph.
-        ushort[]? parentGround=key.Step>1024&&key.Level<10?tiles.GetValueOrDefault(key.Parent)?.Ground:null;
+        ushort[]? parentGround=key.Step>HorizonMesh.BlockStep&&key.Level<HorizonProtocol.MaxLevel?tiles.GetValueOrDefault(key.Parent)?.Ground:null;
         tasks.Add(Task.Run(async()=>{
             List<HorizonMeshPart>? parts=null;float floor=0;ushort[]? ground=null;
             try{
@@ -292,7 +292,7 @@ public sealed class HorizonClient : IRenderer {
                     // revision change or dispose cancels the wait. Ids beyond the block list get
                     // no material.
                     if(ids.Length>0){var completion=new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);api.Event.EnqueueMainThreadTask(()=>{if(disposed||revision!=atlasRevision){completion.TrySetCanceled();return;}try{foreach(int id in ids)if(id<api.World.Blocks.Count){if(!blockMaterials.TryGetValue(id,out var material))blockMaterials[id]=material=loadMaterial(api.World.Blocks[id]);resolved[id]=material;}completion.TrySetResult();}catch(Exception error){completion.TrySetException(error);}},"aegishorizons-materials");await completion.Task.WaitAsync(cancellation.Token);}
-                    ground=key.Step>1024?terrain.Ground:null;
+                    ground=key.Step>HorizonMesh.BlockStep?terrain.Ground:null;
                     // A zero height in either grid turns morphing off for this tile.
                     if(ground==null||ground.Contains((ushort)0)||parentGround!=null&&parentGround.Contains((ushort)0))parentGround=null;
                     parts=HorizonMesh.Build(terrain,palette,settings.EstimatedForests,resolved,vegetation,parentGround,skyLight);
@@ -349,10 +349,10 @@ public sealed class HorizonClient : IRenderer {
             // Leaves only phase 1 once the upgrade cap is reached. Later phases still run.
             if(phase==1&&visiblePreviews>=maxUpgradeRequests)break;
             if((tiles.TryGetValue(key,out var present)?present.Preview?1:2:0)!=phase)continue;
-            if(!rootFinal&&key.Level!=10)continue;
+            if(!rootFinal&&key.Level!=HorizonProtocol.MaxLevel)continue;
             // A child is only requested once its parent has a tile or is drawable through its own
             // children.
-            if(key.Level<10&&!tiles.ContainsKey(key.Parent)&&!canDraw(key.Parent))continue;
+            if(key.Level<HorizonProtocol.MaxLevel&&!tiles.ContainsKey(key.Parent)&&!canDraw(key.Parent))continue;
             if(coveredTiles.Contains(key)||pending.ContainsKey(key)||downloading.Contains(key)||retryAt.TryGetValue(key,out long retry)&&retry>api.ElapsedMilliseconds)continue;
             if(present!=null){
                 // An existing tile is re-requested only while it is a leaf, and only if it is a
@@ -396,7 +396,7 @@ public sealed class HorizonClient : IRenderer {
         // Climbs to the nearest ancestor with bounds for a height range. Sea level is used when
         // none exists.
         var available=key;HorizonBounds? bounds=tiles.GetValueOrDefault(available)?.Bounds;
-        while(bounds==null&&available.Level<10){available=available.Parent;bounds=tiles.GetValueOrDefault(available)?.Bounds;}
+        while(bounds==null&&available.Level<HorizonProtocol.MaxLevel){available=available.Parent;bounds=tiles.GetValueOrDefault(available)?.Bounds;}
         float top=bounds?.MinY??info!.SeaLevel,bottom=bounds?.MaxY??info!.SeaLevel;float margin=key.Size*.05f;
         return new(key.OriginX+margin,top-1,key.OriginZ+margin,key.OriginX+key.Size-margin,bottom+Math.Max(2,key.Step),key.OriginZ+key.Size-margin);
     }
@@ -443,7 +443,7 @@ public sealed class HorizonClient : IRenderer {
         // Makes a key part of the plan by splitting its ancestors. Keys already planned, at root
         // level or outside the world count as done. Returns false when the budget refuses a split.
         bool AddLeaf(TileKey zoom){
-            if(wanted.Contains(zoom)||zoom.Level>=10||!zoom.Valid(info.SizeX,info.SizeZ))return true;
+            if(wanted.Contains(zoom)||zoom.Level>=HorizonProtocol.MaxLevel||!zoom.Valid(info.SizeX,info.SizeZ))return true;
             var parent=zoom.Parent;bool legal=AddLeaf(parent)&&(!leaves.Contains(parent)||Balanced(parent)&&SubdivideAligned(parent));return legal;
         }
         // Swaps the parent's cost for the sum of its children. Covered children cost nothing. The
@@ -456,7 +456,7 @@ public sealed class HorizonClient : IRenderer {
         }
         // A dequeued key may already have been split while balancing a neighbour, hence the leaf
         // check in the loop.
-        for(int z=minZ;z<=maxZ;z++)for(int x=minX;x<=maxX;x++){var root=new TileKey(x,z,10);roots.Add(root);planned+=estimate(root);SelectLeaf(root);}
+        for(int z=minZ;z<=maxZ;z++)for(int x=minX;x<=maxX;x++){var root=new TileKey(x,z,HorizonProtocol.MaxLevel);roots.Add(root);planned+=estimate(root);SelectLeaf(root);}
         while(queue.TryDequeue(out var key,out _))if(leaves.Contains(key)&&Balanced(key))SubdivideAligned(key);
     }
     /// <summary>
@@ -533,7 +533,7 @@ public sealed class HorizonClient : IRenderer {
     /// must also have been built against this exact parent grid; a replaced parent carries a new
     /// array, so the reference check fails.
     /// </summary>
-    private bool canMorph(TileKey key,TileKey parent)=>key.Step>1024&&key.Parent==parent&&
+    private bool canMorph(TileKey key,TileKey parent)=>key.Step>HorizonMesh.BlockStep&&key.Parent==parent&&
         tiles.TryGetValue(key,out var child)&&child.Previous==null&&child.MorphSource is {}childSource&&
         tiles.TryGetValue(parent,out var owner)&&owner.Previous==null&&childSource==owner.Ground;
     /// <summary>
@@ -598,7 +598,7 @@ public sealed class HorizonClient : IRenderer {
     /// valid children are drawable. available means a tile exists or any child is available.
     /// </summary>
     private void updateDrawable(TileKey key){
-        for(;key.Level<=10;key=key.Parent){
+        for(;key.Level<=HorizonProtocol.MaxLevel;key=key.Parent){
             bool ready=tiles.ContainsKey(key);
             if(!ready&&key.Level>0){ready=true;for(int index=0;index<4;index++){var child=key.Child(index);if(child.Valid(info!.SizeX,info.SizeZ)&&!drawable.Contains(child))ready=false;}}
             if(ready)drawable.Add(key);else drawable.Remove(key);
@@ -682,7 +682,7 @@ public sealed class HorizonClient : IRenderer {
             // A tile still being drawn is only evicted when some ancestor tile can stand in for
             // it.
             if(item.Value.Used>=frame-2){
-                var ancestor=item.Key.Parent;while(ancestor.Level<10&&!tiles.ContainsKey(ancestor))ancestor=ancestor.Parent;
+                var ancestor=item.Key.Parent;while(ancestor.Level<HorizonProtocol.MaxLevel&&!tiles.ContainsKey(ancestor))ancestor=ancestor.Parent;
                 if(!tiles.ContainsKey(ancestor))continue;
             }
             tiles.Remove(item.Key);updateDrawable(item.Key);terrainBytes-=item.Value.Bytes;item.Value.Dispose();

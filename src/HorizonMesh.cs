@@ -22,14 +22,14 @@ public static class HorizonMesh
         useSkyLight(tile.Light, skyLight); useSkyLight(tile.WaterLight, skyLight); useSkyLight(tile.CanopyLight, skyLight);
         var meshes = new Dictionary<(int, bool, bool), MeshData>();
         WallRun[]? walls = null;
-        var climateTints = new int[35 * 35];
+        var climateTints = new int[HorizonProtocol.Count];
         // Climate byte 2 goes to bits 16–23 and the rainfall result to the top byte.
         for (int i = 0; i < climateTints.Length; i++)
             climateTints[i] = ((tile.Climate[i] >> 16) & 0xff) << 16 | Climate.GetRainFall((tile.Climate[i] >> 8) & 0xff, tile.Ground[i] - 1) << 24;
-        var key = tile.Key; var step = key.Step; var n = 33 + 2;
+        var key = tile.Key; var step = key.Step; var n = HorizonProtocol.Samples;
         // A morph needs a coarse tile below level 10 and a full 35×35 parent grid, and neither
         // grid may hold a 0 height.
-        var morph = step > BlockStep && key.Level < 10 && parentGround?.Length == 35 * 35 && !parentGround.Contains((ushort)0) && !tile.Ground.Contains((ushort)0) ? new HorizonMorph(key, tile.Ground, parentGround) : null;
+        var morph = step > BlockStep && key.Level < HorizonProtocol.MaxLevel && parentGround?.Length == HorizonProtocol.Count && !parentGround.Contains((ushort)0) && !tile.Ground.Contains((ushort)0) ? new HorizonMorph(key, tile.Ground, parentGround) : null;
         // A parent with one height everywhere, or no parent at all, lets level stretches merge.
         var flatParent = parentGround == null || parentGround.All(height => height == parentGround[0]);
         // Only the sloped branch, where step exceeds BlockStep, reads these.
@@ -38,7 +38,7 @@ public static class HorizonMesh
         var canopyTops = forests && step >= 8 ? forestTops() : null;
         // Separate visited grids let ground, water, canopy and each vegetation layer merge
         // independently. Vegetation grids are made per layer on first use, up to 16 layers.
-        var done = new bool[35 * 35]; var water = new bool[35 * 35]; var canopies = new bool[35 * 35]; var vegetated = new bool[16][];
+        var done = new bool[HorizonProtocol.Count]; var water = new bool[HorizonProtocol.Count]; var canopies = new bool[HorizonProtocol.Count]; var vegetated = new bool[HorizonProtocol.MaxVegetationLayers][];
         for (int gridZ = 1; gridZ <= 32; gridZ++)
             for (int gridX = 1; gridX <= 32; gridX++)
             {
@@ -222,7 +222,7 @@ public static class HorizonMesh
                             // Leaves span the whole cell. Other vegetation draws a patch one block
                             // wide at the cell's corner and never merges.
                             int widthStep = surface.Leaves ? step : 1;
-                            var visited = vegetated[layerIndex] ??= new bool[35 * 35];
+                            var visited = vegetated[layerIndex] ??= new bool[HorizonProtocol.Count];
                             // The underside shows only for a layer lifted off the ground with
                             // nothing directly below hiding it. That means it is the last layer, a
                             // gap follows, or the next layer's block does not hide it.
@@ -502,7 +502,7 @@ public static class HorizonMesh
 
         ushort[] forestTops()
         {
-            var tops = new ushort[35 * 35];
+            var tops = new ushort[HorizonProtocol.Count];
             for (int j = 0; j < tops.Length; j++)
             {
                 if (tile.Ground[j] == 0) continue;
@@ -577,7 +577,7 @@ public static class HorizonMesh
     static void quad(MeshData mesh, TextureAtlasPosition texture, int tint, float ax, float ay, float az, float bx, float by, float bz, float cx, float cy, float cz, float dx, float dy, float dz, double nx, double ny, double nz, bool leaves = false, int light = estimatedLight, TextureAtlasPosition? underlay = null, HorizonMorph? morph = null, bool ground = false, (Vector3 a, Vector3 b, Vector3 c, Vector3 d)? normals = null)
     {
         int start = mesh.VerticesCount;
-        int flags = VertexFlags.PackNormal(nx, ny, nz) | (leaves ? 0x6000000 : 0) | (ground ? 1 << 12 : 0);
+        int flags = VertexFlags.PackNormal(nx, ny, nz) | (leaves ? 0x6000000 : 0) | (ground ? HorizonMorph.GroundFlag : 0);
         mesh.AddVertexWithFlags(ax, ay, az, texture.x1, texture.y1, light, flags);
         mesh.AddVertexWithFlags(bx, by, bz, texture.x2, texture.y1, light, flags);
         mesh.AddVertexWithFlags(cx, cy, cz, texture.x2, texture.y2, light, flags);
@@ -622,7 +622,7 @@ public static class HorizonMesh
     // Per-sample normals from central differences, treating missing neighbours as level.
     public static Vector3[] VertexNormals(ushort[] heights, int step)
     {
-        const int sampled = 35;
+        const int sampled = HorizonProtocol.Samples;
         var normals = new Vector3[sampled * sampled];
         for (int z = 1; z <= 33; z++)
             for (int x = 1; x <= 33; x++)

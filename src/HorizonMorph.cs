@@ -23,32 +23,30 @@ public sealed class HorizonMorph
     }
     public float Height(float x,float y,float z)
     {
-        var sides=35;
         var groundX=(int)MathF.Round(x/key.Step)+1;
         var groundZ=(int)MathF.Round(z/key.Step)+1;
         // An odd tile is the far half of its parent, so it is shifted by its own size first. With
         // an even tile, Step 4 and x 20: exactX = 20/8 = 2.5, so cell 2 and u = 0.5.
         var exactX=(x+(key.X&1)*key.Size)/(key.Step*2);
         var exactZ=(z+(key.Z&1)*key.Size)/(key.Step*2);
-        // Clamping to cell 31 keeps offset+sides+1 inside the grid at the far edge. There u can
+        // Clamping to cell 31 keeps offset+Samples+1 inside the grid at the far edge. There u can
         // exceed 1 and extrapolates.
         var cellX=Math.Min((int)exactX,31);
         var cellZ=Math.Min((int)exactZ,31);
         var u=exactX-cellX;
         var v=exactZ-cellZ;
-        var offset=(cellZ+1)*sides+cellX+1;
+        var offset=(cellZ+1)*HorizonProtocol.Samples+cellX+1;
         var nextX=(float)parent[offset+1];
-        var oppositeX=(float)parent[offset+sides+1];
-        var nextZ=(float)parent[offset+sides];
+        var oppositeX=(float)parent[offset+HorizonProtocol.Samples+1];
+        var nextZ=(float)parent[offset+HorizonProtocol.Samples];
         float morph;
         // The cell is split along its diagonal, and u>=v selects the lower triangle.
         if(u>=v){morph=parent[offset]+u*(nextX-parent[offset])+v*(oppositeX-nextX);}
         else{morph=parent[offset]+u*(oppositeX-nextZ)+v*(nextZ-parent[offset]);}
-        return morph+y-ground[groundZ*sides+groundX];
+        return morph+y-ground[groundZ*HorizonProtocol.Samples+groundX];
     }
     public Vector3 Normal(float x,float z)
     {
-        var sides=35;
         parentNormals??=HorizonMesh.VertexNormals(parent,key.Step*2);
         var exactX=(x+(key.X&1)*key.Size)/(key.Step*2);
         var exactZ=(z+(key.Z&1)*key.Size)/(key.Step*2);
@@ -56,10 +54,10 @@ public sealed class HorizonMorph
         var cellZ=Math.Min((int)exactZ,31);
         var u=exactX-cellX;
         var v=exactZ-cellZ;
-        var offset=(cellZ+1)*sides+cellX+1;
+        var offset=(cellZ+1)*HorizonProtocol.Samples+cellX+1;
         var next=parentNormals[offset+1];
-        var opposite=parentNormals[offset+sides+1];
-        var down=parentNormals[offset+sides];
+        var opposite=parentNormals[offset+HorizonProtocol.Samples+1];
+        var down=parentNormals[offset+HorizonProtocol.Samples];
         Vector3 normal;
         if(u>=v){normal=parentNormals[offset]+u*(next-parentNormals[offset])+v*(opposite-next);}
         else{normal=parentNormals[offset]+u*(opposite-down)+v*(down-parentNormals[offset]);}

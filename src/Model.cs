@@ -11,7 +11,7 @@ public readonly record struct TileKey(int X, int Z, int Level)
     /// Span in blocks. For example, Level 2 gives Step 4 and Size 128, so tile (3, 1, 2) starts at
     /// block (384, 128).
     /// </summary>
-    public int Size => 32 * Step;
+    public int Size => HorizonProtocol.Cells * Step;
     public int OriginX => X * Size;
     public int OriginZ => Z * Size;
     /// <summary>
@@ -32,7 +32,7 @@ public readonly record struct TileKey(int X, int Z, int Level)
     {
         // The long casts keep X * Size from overflowing int at high levels. A tile is valid when
         // its origin lies inside the world, even if its far edge does not.
-        return Level >= 0 && Level <= 10
+        return Level >= 0 && Level <= HorizonProtocol.MaxLevel
             && X >= 0 && Z >= 0 && ( long )X * Size < sizeX && ( long )Z * Size < sizeZ;
     }
 
@@ -49,22 +49,22 @@ public sealed class HorizonTile( TileKey key )
     /// <summary>
     /// Every per-cell array holds 1225 entries, a 35 by 35 grid stored row by row.
     /// </summary>
-    public HorizonLayer[][] Layers { get; } = new HorizonLayer[1225][];
-    public HorizonLayer[][] Vegetation { get; } = new HorizonLayer[1225][];
-    public ushort[] Ground { get; } = new ushort[1225];
-    public ushort[] Water { get; } = new ushort[1225];
-    public byte[] Material { get; } = new byte[1225];
-    public byte[] Cover { get; } = new byte[1225];
-    public int[] Climate { get; } = new int[1225];
-    public int[] SurfaceBlock { get; } = new int[1225];
-    public int[] WaterBlock { get; } = new int[1225];
-    public int[] CanopyBlock { get; } = new int[1225];
-    public int[] TrunkBlock { get; } = new int[1225];
-    public ushort[] CanopyTop { get; } = new ushort[1225];
-    public ushort[] CanopyBottom { get; } = new ushort[1225];
-    public int[] Light { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), 1225 ).ToArray();
-    public int[] WaterLight { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), 1225 ).ToArray();
-    public int[] CanopyLight { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), 1225 ).ToArray();
+    public HorizonLayer[][] Layers { get; } = new HorizonLayer[HorizonProtocol.Count][];
+    public HorizonLayer[][] Vegetation { get; } = new HorizonLayer[HorizonProtocol.Count][];
+    public ushort[] Ground { get; } = new ushort[HorizonProtocol.Count];
+    public ushort[] Water { get; } = new ushort[HorizonProtocol.Count];
+    public byte[] Material { get; } = new byte[HorizonProtocol.Count];
+    public byte[] Cover { get; } = new byte[HorizonProtocol.Count];
+    public int[] Climate { get; } = new int[HorizonProtocol.Count];
+    public int[] SurfaceBlock { get; } = new int[HorizonProtocol.Count];
+    public int[] WaterBlock { get; } = new int[HorizonProtocol.Count];
+    public int[] CanopyBlock { get; } = new int[HorizonProtocol.Count];
+    public int[] TrunkBlock { get; } = new int[HorizonProtocol.Count];
+    public ushort[] CanopyTop { get; } = new ushort[HorizonProtocol.Count];
+    public ushort[] CanopyBottom { get; } = new ushort[HorizonProtocol.Count];
+    public int[] Light { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), HorizonProtocol.Count ).ToArray();
+    public int[] WaterLight { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), HorizonProtocol.Count ).ToArray();
+    public int[] CanopyLight { get; } = Enumerable.Repeat( unchecked(( int )0xff000000), HorizonProtocol.Count ).ToArray();
 
     public byte[] Pack()
     {
@@ -80,7 +80,7 @@ public sealed class HorizonTile( TileKey key )
             // 100, 2. Negative differences wrap around as ushort and wrap back on decode.
             foreach( var surface in new[] { Ground, Water, CanopyTop, CanopyBottom } )
             {
-                for( var i = 0; i < 1225; i++ )
+                for( var i = 0; i < HorizonProtocol.Count; i++ )
                 {
                     writer.Write( unchecked(( ushort )( surface[i] - neighbour( surface, i ) )) );
                 }
@@ -99,13 +99,13 @@ public sealed class HorizonTile( TileKey key )
                 }
             }
 
-            for( var i = 0; i < 1225; i++ )
+            for( var i = 0; i < HorizonProtocol.Count; i++ )
             {
                 var layers = Layers[i];
 
                 // The limits are checked before the count is cast to a byte so it cannot be
                 // truncated. Unpack enforces the same limits.
-                if( layers != null && layers.Length > 8 )
+                if( layers != null && layers.Length > HorizonProtocol.MaxLayers )
                 {
                     throw new InvalidDataException( "Too many horizon layers." );
                 }
@@ -113,11 +113,11 @@ public sealed class HorizonTile( TileKey key )
                 write( writer, layers );
             }
 
-            for( var i = 0; i < 1225; i++ )
+            for( var i = 0; i < HorizonProtocol.Count; i++ )
             {
                 var layers = Vegetation[i];
 
-                if( layers != null && layers.Length > 16 )
+                if( layers != null && layers.Length > HorizonProtocol.MaxVegetationLayers )
                 {
                     throw new InvalidDataException( "Too many vegetation layers." );
                 }
@@ -159,13 +159,13 @@ public sealed class HorizonTile( TileKey key )
 
     private static ushort neighbour( ushort[] values, int i )
     {
-        return i % 35 <= 0 ? i < 35 ? ( ushort )0 : values[i - 35] : values[i - 1];
+        return i % HorizonProtocol.Samples <= 0 ? i < HorizonProtocol.Samples ? ( ushort )0 : values[i - HorizonProtocol.Samples] : values[i - 1];
     }
 
     public static HorizonTile Unpack( TileKey key, byte[] data, int sizeY )
     {
         // Same 512 KiB limit that TileStore.Read applies to files.
-        if( data.Length < 1 || data.Length > 512 * 1024 )
+        if( data.Length < 1 || data.Length > HorizonProtocol.MaxPayload )
         {
             throw new InvalidDataException( "Invalid horizon tile size." );
         }
@@ -203,7 +203,7 @@ public sealed class HorizonTile( TileKey key )
         // already hold decoded values.
         foreach( var surface in new[] { value.Ground, value.Water, value.CanopyTop, value.CanopyBottom } )
         {
-            for( var i = 0; i < 1225; i++ )
+            for( var i = 0; i < HorizonProtocol.Count; i++ )
             {
                 surface[i] = unchecked(( ushort )( reader.ReadUInt16() + neighbour( surface, i ) ));
             }
@@ -214,7 +214,7 @@ public sealed class HorizonTile( TileKey key )
 
         foreach( var field in new[] { value.Climate, value.SurfaceBlock, value.WaterBlock, value.CanopyBlock, value.TrunkBlock, value.Light, value.WaterLight, value.CanopyLight } )
         {
-            for( var i = 0; i < 1225; i++ )
+            for( var i = 0; i < HorizonProtocol.Count; i++ )
             {
                 field[i] = reader.ReadInt32();
             }
@@ -222,7 +222,7 @@ public sealed class HorizonTile( TileKey key )
 
         // Surfaces are validated here, before the layers, because the vegetation check compares
         // against Ground.
-        for( var i = 0; i < 1225; i++ )
+        for( var i = 0; i < HorizonProtocol.Count; i++ )
         {
             if( value.Ground[i] > sizeY || value.Water[i] > sizeY * 8 || value.Material[i] > 7 )
             {
@@ -240,13 +240,13 @@ public sealed class HorizonTile( TileKey key )
             }
         }
 
-        for( var i = 0; i < 1225; i++ )
+        for( var i = 0; i < HorizonProtocol.Count; i++ )
         {
             // A payload cut short throws EndOfStreamException from the reader rather than
             // InvalidDataException.
             var count = reader.ReadByte();
 
-            if( count > 8 )
+            if( count > HorizonProtocol.MaxLayers )
             {
                 throw new InvalidDataException( "Too many horizon layers." );
             }
@@ -277,11 +277,11 @@ public sealed class HorizonTile( TileKey key )
             value.Layers[i] = layers;
         }
 
-        for( var i = 0; i < 1225; i++ )
+        for( var i = 0; i < HorizonProtocol.Count; i++ )
         {
             var count = reader.ReadByte();
 
-            if( count > 16 )
+            if( count > HorizonProtocol.MaxVegetationLayers )
             {
                 throw new InvalidDataException( "Too many vegetation layers." );
             }

@@ -36,7 +36,7 @@ public sealed class TileStore( string directory, long maxBytes )
 
             // Empty or oversized files are deleted so they are not read again. Unpack would reject
             // them anyway.
-            if( file.Length < 1 || file.Length > 512 * 1024 )
+            if( file.Length < 1 || file.Length > HorizonProtocol.MaxPayload )
             {
                 File.Delete( path );
                 return null;
