@@ -74,7 +74,7 @@ public sealed class DetailStore: IDisposable {
         try {
             for (int i = 0; i < parts; i++) {
                 int atlas = reader.ReadInt32();
-                bool edge = reader.ReadBoolean(), lod = reader.ReadBoolean();
+                bool water = reader.ReadBoolean(), lod = reader.ReadBoolean();
                 int stride = lod ? 5 : 1, vertices = reader.ReadInt32(), indices = reader.ReadInt32();
                 // Per vertex this is 12 bytes of xyz, 8 of uv, 4 of rgba, 4 of flags, plus 4 per
                 // custom int. A lod part with 1000 vertices and 3000 indices needs 1000 * 48 +
@@ -89,7 +89,7 @@ public sealed class DetailStore: IDisposable {
                 } };
                 // The mesh joins the list before its reads, so the catch below disposes it if a
                 // read fails.
-                meshes.Add(new(mesh, atlas, edge, false));
+                meshes.Add(new(mesh, atlas, water, false));
                 input.ReadExactly(MemoryMarshal.AsBytes(mesh.xyz.AsSpan(..(vertices * 3))));
                 input.ReadExactly(MemoryMarshal.AsBytes(mesh.Uv.AsSpan(..(vertices * 2))));
                 input.ReadExactly(mesh.Rgba.AsSpan(..(vertices * 4)));
@@ -150,12 +150,12 @@ public sealed class DetailStore: IDisposable {
             // When over budget, the total is recounted from disk and files are trimmed to 7/8 of
             // the budget, so eviction does not run on every write. A budget of 800 MB trims to 700
             // MB.
-            FileInfo[] regions = new DirectoryInfo(directory).EnumerateFiles("*.mesh", SearchOption.AllDirectories).OrderBy(static f => f.LastWriteTimeUtc).ToArray();
-            used = regions.Sum(static f => f.Length);
+            FileInfo[] files = new DirectoryInfo(directory).EnumerateFiles("*.mesh", SearchOption.AllDirectories).OrderBy(static f => f.LastWriteTimeUtc).ToArray();
+            used = files.Sum(static f => f.Length);
             long target = maxBytes / 8 * 7;
             // Files are grouped by folder, X and Z, so every Y level and edge variant of a column
             // goes together. Names without four parts form their own group.
-            foreach (IGrouping<(string Directory, string X, string Z), FileInfo> column in regions.GroupBy(static file => {
+            foreach (IGrouping<(string Directory, string X, string Z), FileInfo> column in files.GroupBy(static file => {
                 string[] parts = file.Name.Split('_');
                 return parts.Length == 4 ? (file.DirectoryName!, parts[0], parts[2]) : (file.DirectoryName!, file.Name, "");
             }).OrderBy(static column => column.Max(static file => file.LastWriteTimeUtc))) {

@@ -442,16 +442,16 @@ public sealed class HorizonClient : IRenderer {
         }
         // Makes a key part of the plan by splitting its ancestors. Keys already planned, at root
         // level or outside the world count as done. Returns false when the budget refuses a split.
-        bool AddLeaf(TileKey zoom){
-            if(wanted.Contains(zoom)||zoom.Level>=HorizonProtocol.MaxLevel||!zoom.Valid(info.SizeX,info.SizeZ))return true;
-            var parent=zoom.Parent;bool legal=AddLeaf(parent)&&(!leaves.Contains(parent)||Balanced(parent)&&SubdivideAligned(parent));return legal;
+        bool AddLeaf(TileKey key){
+            if(wanted.Contains(key)||key.Level>=HorizonProtocol.MaxLevel||!key.Valid(info.SizeX,info.SizeZ))return true;
+            var parent=key.Parent;bool legal=AddLeaf(parent)&&(!leaves.Contains(parent)||Balanced(parent)&&SubdivideAligned(parent));return legal;
         }
         // Swaps the parent's cost for the sum of its children. Covered children cost nothing. The
         // split is refused without changes if it would exceed the budget.
         bool SubdivideAligned(TileKey node){
-            long replacement=0;for(int zoom=0;zoom<4;zoom++){var child=node.Child(zoom);if(!child.Valid(info.SizeX,info.SizeZ))continue;if(covered(child))coveredTiles.Add(child);replacement+=estimate(child);}
+            long replacement=0;for(int index=0;index<4;index++){var child=node.Child(index);if(!child.Valid(info.SizeX,info.SizeZ))continue;if(covered(child))coveredTiles.Add(child);replacement+=estimate(child);}
             long requested=planned-estimate(node)+replacement;if(requested>budget)return false;
-            planned=requested;leaves.Remove(node);for(int zoom=0;zoom<4;zoom++){var child=node.Child(zoom);if(child.Valid(info.SizeX,info.SizeZ))SelectLeaf(child);}
+            planned=requested;leaves.Remove(node);for(int index=0;index<4;index++){var child=node.Child(index);if(child.Valid(info.SizeX,info.SizeZ))SelectLeaf(child);}
             return true;
         }
         // A dequeued key may already have been split while balancing a neighbour, hence the leaf
@@ -607,9 +607,9 @@ public sealed class HorizonClient : IRenderer {
             // extents.
             for(int index=0;index<4&&key.Level>0;index++)if(extents.TryGetValue(key.Child(index),out var child))value=value==null?child:value.Value.Union(child);
             if(value!=null)extents[key]=value.Value;else extents.Remove(key);
-            bool child2=tiles.ContainsKey(key);
-            if(!child2&&key.Level>0)for(int index=0;index<4;index++)child2|=available.Contains(key.Child(index));
-            if(child2)available.Add(key);else available.Remove(key);
+            bool isAvailable=tiles.ContainsKey(key);
+            if(!isAvailable&&key.Level>0)for(int index=0;index<4;index++)isAvailable|=available.Contains(key.Child(index));
+            if(isAvailable)available.Add(key);else available.Remove(key);
         }
     }
     private void updateCoverage(){
@@ -840,11 +840,11 @@ public sealed class HorizonClient : IRenderer {
         shader.Uniform("nearViewDistance",(float)ClientSettings.ViewDistance);shader.Uniform("coverageOrigin",(float)maskX,(float)maskZ);
         shader.Uniform("coverageSize",256f);
         shader.Uniform("time",globals.WaterFlowCounter);
-        var frame=api.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];shader.Uniform("frameSize",(float)frame.Width,(float)frame.Height);
+        var primary=api.Render.FrameBuffers[(int)EnumFrameBuffer.Primary];shader.Uniform("frameSize",(float)primary.Width,(float)primary.Height);
         var target=api.Render.FrameBuffers[(int)EnumFrameBuffer.LiquidDepth];
         // The depth pass renders at the liquid-depth size, so dither coordinates are scaled by the
         // primary-to-depth ratio.
-        shader.Uniform("ditherScale",shader==waterDepthShader?(float)frame.Width/target.Width:1,shader==waterDepthShader?(float)frame.Height/target.Height:1);
+        shader.Uniform("ditherScale",shader==waterDepthShader?(float)primary.Width/target.Width:1,shader==waterDepthShader?(float)primary.Height/target.Height:1);
         if(shader!=waterDepthShader){
             shader.BindTexture2D("liquidDepth",target.DepthTextureId,7);shader.Uniform("waterMurkColor",globals.WaterMurkColor);shader.Uniform("cameraUnderwater",globals.CameraUnderwater);shader.Uniform("zNear",globals.ZNear);shader.Uniform("zFar",globals.ZFar);
         }
@@ -852,7 +852,7 @@ public sealed class HorizonClient : IRenderer {
         shader.Uniform("atlasPadding",api.BlockTextureAtlas.SubPixelPaddingX,api.BlockTextureAtlas.SubPixelPaddingY);
         shader.Uniform("blockTextureWidth",(float)((ClientMain)api.World).textureSize/api.BlockTextureAtlas.Size.Width);
         shader.Uniform("waterPass",shader!=terrainShader?1f:0f);
-        if(shader==waterShader)shader.BindTexture2D("depthTexture",frame.DepthTextureId,3);
+        if(shader==waterShader)shader.BindTexture2D("depthTexture",primary.DepthTextureId,3);
         shader.Uniform("seasonRel",globals.SeasonRel);shader.Uniform("seaLevel",globals.SeaLevel);
         shader.Uniform("atlasHeight",globals.BlockAtlasHeight);shader.Uniform("seasonTemperature",globals.SeasonTemperature);
         shader.Uniforms4("colorMapRects",globals.ColorMapRects4.Length/4,globals.ColorMapRects4);

@@ -302,38 +302,38 @@ public static class HorizonMesh
                     }
                     else if (tile.CanopyBlock[i] > 0 && tile.CanopyTop[i] > tile.CanopyBottom[i])
                     {
-                        var wasLeaves = resolve(tile.CanopyBlock[i], materials[7]);
-                        var wasMesh = meshFor(wasLeaves.Texture.atlasNumber, false, true);
-                        var wasTint = wasLeaves.ColorMap | colorMap & -65536;
-                        float wasTop = tile.CanopyTop[i], wasBottom = tile.CanopyBottom[i];
+                        var canopyLeaves = resolve(tile.CanopyBlock[i], materials[7]);
+                        var canopyMesh = meshFor(canopyLeaves.Texture.atlasNumber, false, true);
+                        var canopyTint = canopyLeaves.ColorMap | colorMap & -65536;
+                        float canopyTop = tile.CanopyTop[i], canopyBottom = tile.CanopyBottom[i];
                         // The trunk runs from the ground to one above the canopy bottom, centred
                         // in the cell. It is drawn only when a trunk is recorded and the canopy is
                         // off the ground.
-                        if (tile.TrunkBlock[i] > 0 && wasBottom > y)
+                        if (tile.TrunkBlock[i] > 0 && canopyBottom > y)
                         {
                             var wood = resolve(tile.TrunkBlock[i], material); var side = wood.Side ?? wood.Texture;
-                            box(meshFor(side.atlasNumber, false), side, wood.ColorMap | colorMap & -65536, left + step * 0.5f, top + step * 0.5f, y, wasBottom + 1, 0.5f, false, tile.Light[i]);
+                            box(meshFor(side.atlasNumber, false), side, wood.ColorMap | colorMap & -65536, left + step * 0.5f, top + step * 0.5f, y, canopyBottom + 1, 0.5f, false, tile.Light[i]);
                         }
                         if (!canopies[i])
                         {
-                            (int wasWidth, int wasDepth) = span(gridX, gridZ, canopies, sample => tile.CanopyBlock[sample] == tile.CanopyBlock[i] && tile.CanopyTop[sample] == tile.CanopyTop[i] && climateTints[sample] == climateTints[i] && tile.CanopyLight[sample] == tile.CanopyLight[i]);
-                            quad(wasMesh, wasLeaves.Texture, wasTint, left, wasTop, top, left + wasWidth * step, wasTop, top, left + wasWidth * step, wasTop, top + wasDepth * step, left, wasTop, top + wasDepth * step, 0, 1, 0, true, tile.CanopyLight[i]);
+                            (int width, int depth) = span(gridX, gridZ, canopies, sample => tile.CanopyBlock[sample] == tile.CanopyBlock[i] && tile.CanopyTop[sample] == tile.CanopyTop[i] && climateTints[sample] == climateTints[i] && tile.CanopyLight[sample] == tile.CanopyLight[i]);
+                            quad(canopyMesh, canopyLeaves.Texture, canopyTint, left, canopyTop, top, left + width * step, canopyTop, top, left + width * step, canopyTop, top + depth * step, left, canopyTop, top + depth * step, 0, 1, 0, true, tile.CanopyLight[i]);
                         }
-                        void wasSkirt(int neighbor, float ax, float az, float bx, float bz, int nx, int nz)
+                        void canopySkirt(int neighbour, float ax, float az, float bx, float bz, int nx, int nz)
                         {
                             // Without an overlapping neighbour canopy the whole side shows.
                             // Otherwise only the parts below the neighbour's bottom and above its
                             // top show.
-                            if (tile.CanopyBlock[neighbor] == 0 || tile.CanopyBottom[neighbor] >= wasTop || tile.CanopyTop[neighbor] <= wasBottom) { wall(wasLeaves.Texture, wasTint, ax, az, bx, bz, wasBottom, wasTop, nx, nz, true, tile.CanopyLight[i], 8); return; }
-                            var lowest = Math.Min(wasTop, (float)tile.CanopyBottom[neighbor]);
-                            var highest = Math.Max(wasBottom, (float)tile.CanopyTop[neighbor]);
-                            if (lowest > wasBottom) wall(wasLeaves.Texture, wasTint, ax, az, bx, bz, wasBottom, lowest, nx, nz, true, tile.CanopyLight[i], 8);
-                            if (wasTop > highest) wall(wasLeaves.Texture, wasTint, ax, az, bx, bz, highest, wasTop, nx, nz, true, tile.CanopyLight[i], 8);
+                            if (tile.CanopyBlock[neighbour] == 0 || tile.CanopyBottom[neighbour] >= canopyTop || tile.CanopyTop[neighbour] <= canopyBottom) { wall(canopyLeaves.Texture, canopyTint, ax, az, bx, bz, canopyBottom, canopyTop, nx, nz, true, tile.CanopyLight[i], 8); return; }
+                            var lowest = Math.Min(canopyTop, (float)tile.CanopyBottom[neighbour]);
+                            var highest = Math.Max(canopyBottom, (float)tile.CanopyTop[neighbour]);
+                            if (lowest > canopyBottom) wall(canopyLeaves.Texture, canopyTint, ax, az, bx, bz, canopyBottom, lowest, nx, nz, true, tile.CanopyLight[i], 8);
+                            if (canopyTop > highest) wall(canopyLeaves.Texture, canopyTint, ax, az, bx, bz, highest, canopyTop, nx, nz, true, tile.CanopyLight[i], 8);
                         }
-                        wasSkirt(i - 1, left, top, left, top + step, -1, 0);
-                        wasSkirt(i + 1, left + step, top + step, left + step, top, 1, 0);
-                        wasSkirt(i - n, left + step, top, left, top, 0, -1);
-                        wasSkirt(i + n, left, top + step, left + step, top + step, 0, 1);
+                        canopySkirt(i - 1, left, top, left, top + step, -1, 0);
+                        canopySkirt(i + 1, left + step, top + step, left + step, top, 1, 0);
+                        canopySkirt(i - n, left + step, top, left, top, 0, -1);
+                        canopySkirt(i + n, left, top + step, left + step, top + step, 0, 1);
                     }
                     else if (canopyTops != null && canopyTops[i] > y)
                     {

@@ -37,12 +37,12 @@ public sealed class HorizonMorph
         var v=exactZ-cellZ;
         var offset=(cellZ+1)*HorizonProtocol.Samples+cellX+1;
         var nextX=(float)parent[offset+1];
-        var oppositeX=(float)parent[offset+HorizonProtocol.Samples+1];
+        var opposite=(float)parent[offset+HorizonProtocol.Samples+1];
         var nextZ=(float)parent[offset+HorizonProtocol.Samples];
         float morph;
         // The cell is split along its diagonal, and u>=v selects the lower triangle.
-        if(u>=v){morph=parent[offset]+u*(nextX-parent[offset])+v*(oppositeX-nextX);}
-        else{morph=parent[offset]+u*(oppositeX-nextZ)+v*(nextZ-parent[offset]);}
+        if(u>=v){morph=parent[offset]+u*(nextX-parent[offset])+v*(opposite-nextX);}
+        else{morph=parent[offset]+u*(opposite-nextZ)+v*(nextZ-parent[offset]);}
         return morph+y-ground[groundZ*HorizonProtocol.Samples+groundX];
     }
     public Vector3 Normal(float x,float z)

@@ -79,10 +79,10 @@ public sealed class HorizonOcclusion
         if (high - low > 2.8274333f) return false;
 
         // Bearings map onto the bin table.
-        const float margin = bins / (2 * (float)Math.PI);
+        const float binsPerRadian = bins / (2 * float.Pi);
         // Each radian covers 1024/2π ≈ 163 bins. A bearing of -π maps to bin 0.
-        low = (centre + low + float.Pi) * margin;
-        high = (centre + high + float.Pi) * margin;
+        low = (centre + low + float.Pi) * binsPerRadian;
+        high = (centre + high + float.Pi) * binsPerRadian;
         return true;
     }
 

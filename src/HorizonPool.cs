@@ -224,11 +224,11 @@ public sealed class HorizonPools:IDisposable
             if(added!=null) return new HorizonPoolMesh(pool,added);
         }
         // Vertex count from byte length: 24 bytes per section vertex, 12 otherwise.
-        var parts=vertices.Length/(sections?HorizonSections.Stride:HorizonRects.Stride);
+        var count=vertices.Length/(sections?HorizonSections.Stride:HorizonRects.Stride);
         // A new pool holds at least this mesh, so its first TryAdd can only fail when maxParts is
         // 0.
-        var created=new HorizonPool(x,y,z,Math.Max(vertexCapacity,parts),maxParts,sections);
-        reserveQuads(Math.Max(vertexCapacity,parts),created);
+        var created=new HorizonPool(x,y,z,Math.Max(vertexCapacity,count),maxParts,sections);
+        reserveQuads(Math.Max(vertexCapacity,count),created);
         pools.Add(created);
         return new HorizonPoolMesh(created,created.TryAdd(vertices,quads,0,0,0,unit)
             ?? throw new InvalidOperationException("A new Horizons mesh pool rejected its first mesh."));

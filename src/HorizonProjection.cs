@@ -22,15 +22,15 @@ public sealed class HorizonProjection:IRenderer,IDisposable
     public void OnRenderFrame(float deltaTime,EnumRenderStage stage)
     {
         if(api.World is not ClientMain clientMain) return;
-        var default_=api.Render.DefaultFrustumCuller;
+        var culler=api.Render.DefaultFrustumCuller;
         // If something else changed the view distance since the last frame, that value becomes the
         // new baseline to restore.
-        if(originalRange==0||default_.ViewDistanceSq!=appliedRange) originalRange=default_.ViewDistanceSq;
+        if(originalRange==0||culler.ViewDistanceSq!=appliedRange) originalRange=culler.ViewDistanceSq;
         var distance=(int)Math.Ceiling(Math.Min(client.LiveDistance+64,settings.Distance+64));
         var needed=settings.Enabled&&client.IsReady&&api.World.Player?.Entity?.Pos.Dimension==0;
         // Never lowered below the baseline. With a distance of 8256 it becomes 8256² + 400.
         appliedRange=needed?Math.Max(originalRange,distance*distance+400):originalRange;
-        default_.ViewDistanceSq=appliedRange;
+        culler.ViewDistanceSq=appliedRange;
         var camera=clientMain.MainCamera;
         // ZFar follows the same baseline rule as the view distance.
         if(original==0||camera.ZFar!=applied) original=camera.ZFar;
@@ -45,9 +45,9 @@ public sealed class HorizonProjection:IRenderer,IDisposable
     public void Dispose()
     {
         if(api.World is not ClientMain clientMain) return;
-        var default_=api.Render.DefaultFrustumCuller;
+        var culler=api.Render.DefaultFrustumCuller;
         // Restored only if the value is still the one this class set.
-        if(originalRange!=0&&default_.ViewDistanceSq==appliedRange) default_.ViewDistanceSq=originalRange;
+        if(originalRange!=0&&culler.ViewDistanceSq==appliedRange) culler.ViewDistanceSq=originalRange;
         if(original==0||clientMain.MainCamera.ZFar!=applied) return;
         clientMain.MainCamera.ZFar=original;
         api.Render.Reset3DProjection();

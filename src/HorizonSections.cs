@@ -61,12 +61,12 @@ public static class HorizonSections
     {
         // A null value means the mesh's own vertices are used in order.
         var corners=isQuads(mesh)?null:getTriangleCorners(mesh);
-        var parts=corners?.Length??mesh.VerticesCount;
+        var count=corners?.Length??mesh.VerticesCount;
         var rectangles=mesh.CustomInts.Values;
         var rectangleStride=mesh.CustomInts.InterleaveStride/4;
-        var vertices=new byte[parts*Stride];
-        var quads=new byte[parts/4*QuadBytes];
-        for(var target=0;target<parts;target++)
+        var vertices=new byte[count*Stride];
+        var quads=new byte[count/4*QuadBytes];
+        for(var target=0;target<count;target++)
         {
             var source=corners?[target]??target;
             var destination=vertices.AsSpan(target*Stride,Stride);

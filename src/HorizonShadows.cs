@@ -142,12 +142,12 @@ public sealed class HorizonShadows : IDisposable
     {
         // Rebuild distance in blocks: Near at radius 1536 with share .15 allows 230.4 blocks. The
         // check compares squares to avoid a root.
-        double center = cascade.MoveShare * cascade.Radius;
+        double moveLimit = cascade.MoveShare * cascade.Radius;
         // The dot product equals the cosine of the turned angle only for unit sun vectors. &&
         // binds tighter than ||, so a caster change alone waits until the refresh time has passed.
         // An unbuilt cascade is always due.
         return !cascade.Valid || sun.X * cascade.Sun.X + sun.Y * cascade.Sun.Y + sun.Z * cascade.Sun.Z < Math.Cos(cascade.SunTurn)
-            || camera.SquareDistanceTo(cascade.Center) > center * center
+            || camera.SquareDistanceTo(cascade.Center) > moveLimit * moveLimit
             || cascade.Version != version && now - cascade.BuiltAt > cascade.RefreshMilliseconds;
     }
 
