@@ -42,11 +42,11 @@ public sealed class ChunkMeshCapture : IDisposable
     public float TerrainFadeDistance { get; set; }
     public ChunkMeshCapture()
     {
-        System.Type type = AccessTools.TypeByName("Vintagestory.Client.NoObf.TesselatedChunk")
+        Type type = AccessTools.TypeByName("Vintagestory.Client.NoObf.TesselatedChunk")
             ?? throw new MissingMemberException("TesselatedChunk");
-        System.Type part = AccessTools.TypeByName("Vintagestory.Client.NoObf.TesselatedChunkPart")
+        Type part = AccessTools.TypeByName("Vintagestory.Client.NoObf.TesselatedChunkPart")
             ?? throw new MissingMemberException("TesselatedChunkPart");
-        System.Type clientChunk = AccessTools.TypeByName("Vintagestory.Client.NoObf.ClientChunk")
+        Type clientChunk = AccessTools.TypeByName("Vintagestory.Client.NoObf.ClientChunk")
             ?? throw new MissingMemberException("ClientChunk");
         center = field(type, "centerParts");
         edge = field(type, "edgeParts");
@@ -61,9 +61,9 @@ public sealed class ChunkMeshCapture : IDisposable
         active = this;
         try
         {
-            harmony.Patch(AccessTools.Method(typeof(Vintagestory.Client.NoObf.ShaderProgramBase), "Use"),
+            harmony.Patch(AccessTools.Method(typeof(ShaderProgramBase), "Use"),
                 postfix: new HarmonyMethod(typeof(ChunkMeshCapture), nameof(afterUse)));
-            harmony.Patch(AccessTools.PropertySetter(typeof(Vintagestory.Client.NoObf.ShaderProgramChunkliquiddepth), "ViewDistance"),
+            harmony.Patch(AccessTools.PropertySetter(typeof(ShaderProgramChunkliquiddepth), "ViewDistance"),
                 prefix: new HarmonyMethod(typeof(ChunkMeshCapture), nameof(beforeLiquidDepth)));
             harmony.Patch(AccessTools.Method(type, "AddCenterToPools"),
                 prefix: new HarmonyMethod(typeof(ChunkMeshCapture), nameof(beforeCenter)));
@@ -94,7 +94,7 @@ public sealed class ChunkMeshCapture : IDisposable
             value = Math.Max(value * 2, active.TerrainFadeDistance);
     }
 
-    static FieldInfo field(System.Type type, string name)
+    static FieldInfo field(Type type, string name)
         => AccessTools.Field(type, name) ?? throw new MissingFieldException(type.FullName, name);
     static void beforeCenter(object __instance, Vec3i chunkOrigin, int dimension, object hostChunk)
         => active?.capture(__instance, chunkOrigin, dimension, hostChunk, false);
@@ -206,10 +206,10 @@ public sealed class ChunkMeshCapture : IDisposable
             return;
         // A snapshot is taken before entries are removed from missed. Chunks that are no longer
         // loaded are dropped without being marked dirty.
-        foreach ((int x, int y, int z) in System.Linq.Enumerable.Take(missed, 16).ToArray())
+        foreach ((int x, int y, int z) in missed.Take(16).ToArray())
         {
             missed.Remove((x, y, z));
-            if (((IWorldAccessor)api.World).BlockAccessor.GetChunk(x, y, z) is IClientChunk { LoadedFromServer: true })
+            if (api.World.BlockAccessor.GetChunk(x, y, z) is IClientChunk { LoadedFromServer: true })
                 main.WorldMap.MarkChunkDirty(x, y, z);
         }
     }

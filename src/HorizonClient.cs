@@ -225,7 +225,7 @@ public sealed class HorizonClient : IRenderer {
     private void openDetailStore() {
         // Atlas rectangles are written as raw float bits. This makes the fingerprint exact and
         // independent of number formatting.
-        var atlas=string.Join('|',api.BlockTextureAtlas.Positions.Where(p=>p!=null).Select(p=>$"{p.atlasNumber}:{System.BitConverter.SingleToInt32Bits(p.x1)}:{System.BitConverter.SingleToInt32Bits(p.y1)}:{System.BitConverter.SingleToInt32Bits(p.x2)}:{System.BitConverter.SingleToInt32Bits(p.y2)}"));
+        var atlas=string.Join('|',api.BlockTextureAtlas.Positions.Where(p=>p!=null).Select(p=>$"{p.atlasNumber}:{BitConverter.SingleToInt32Bits(p.x1)}:{BitConverter.SingleToInt32Bits(p.y1)}:{BitConverter.SingleToInt32Bits(p.x2)}:{BitConverter.SingleToInt32Bits(p.y2)}"));
         // Mods are sorted so load order does not matter. This mod contributes
         // retainedLayoutVersion instead of its version. Its own updates therefore keep the detail
         // cache until that constant changes.
@@ -444,7 +444,7 @@ public sealed class HorizonClient : IRenderer {
         // level or outside the world count as done. Returns false when the budget refuses a split.
         bool AddLeaf(TileKey key){
             if(wanted.Contains(key)||key.Level>=HorizonProtocol.MaxLevel||!key.Valid(info.SizeX,info.SizeZ))return true;
-            var parent=key.Parent;bool legal=AddLeaf(parent)&&(!leaves.Contains(parent)||Balanced(parent)&&SubdivideAligned(parent));return legal;
+            var parent=key.Parent;return AddLeaf(parent)&&(!leaves.Contains(parent)||Balanced(parent)&&SubdivideAligned(parent));
         }
         // Swaps the parent's cost for the sum of its children. Covered children cost nothing. The
         // split is refused without changes if it would exceed the budget.
@@ -871,7 +871,7 @@ public sealed class HorizonClient : IRenderer {
     private void buildSunMap(){
         var globals=api.Render.ShaderUniforms;
         if(!shadowsEnabled||shadowShader==null||globals.DropShadowIntensity<=.01f||globals.LightPosition3D.Y<=.02f)return;
-        var shadows=this.shadows??(this.shadows=new(api));
+        var shadows=this.shadows??=new(api);
         var player=api.World.Player.Entity.CameraPos;
         if(shadows.Building==null){
             var sun=globals.LightPosition3D.Clone().Normalize();

@@ -89,10 +89,10 @@ public sealed class HorizonPool
         for(var target=0;target<result.Length;target+=6)
         {
             var source=target/6*4;
-            result[target]=sections?source:source;
+            result[target]=source;
             result[target+1]=sections?source+1:source+2;
             result[target+2]=sections?source+2:source+1;
-            result[target+3]=sections?source:source;
+            result[target+3]=source;
             result[target+4]=sections?source+2:source+3;
             result[target+5]=sections?source+3:source+2;
         }
@@ -102,7 +102,7 @@ public sealed class HorizonPool
     /// First fit over ranges sorted by start. Returns the start and the insertion index that keeps
     /// the list sorted, or null when maxParts is reached or nothing fits.
     /// </summary>
-    Nullable<(int Start,int Index)> reserve(int vertices)
+    (int Start,int Index)? reserve(int vertices)
     {
         if(ranges.Count>=maxParts) return null;
         var previous=0;
