@@ -52,61 +52,61 @@ public static class HorizonProtocol
         .RegisterMessageType<HorizonRequest>().RegisterMessageType<HorizonResponse>();
 }
 
-/// <summary>Version ping. Protocol version.</summary>
+/// <summary>Version ping.</summary>
 [ProtoContract]
 public class HorizonHello { [ProtoMember(1)] public int Version { get; set; } = HorizonProtocol.Version; }
 
-/// <summary>Server world identity and limits. Protobuf message.</summary>
+/// <summary>Server world identity and limits.</summary>
 [ProtoContract]
 public class HorizonInfo
 {
-    /// <summary>Server world identity and limits. Negotiated integer.</summary>
+    /// <summary>Negotiated protocol version.</summary>
     [ProtoMember(1)] public int Version { get; set; }
     /// <summary>Server world identity; empty by default.</summary>
     [ProtoMember(2)] public string World { get; set; } = "";
-    /// <summary>Server world identity and limits. Horizontal render-block dimensions.</summary>
+    /// <summary>Horizontal render-block dimensions.</summary>
     [ProtoMember(3)] public int SizeX { get; set; }
-    /// <summary>Server world identity and limits. Horizontal render-block dimensions.</summary>
+    /// <summary>Horizontal render-block dimensions.</summary>
     [ProtoMember(4)] public int SizeZ { get; set; }
-    /// <summary>Server world identity and limits. Vertical render-block height.</summary>
+    /// <summary>Vertical render-block height.</summary>
     [ProtoMember(5)] public int SizeY { get; set; }
-    /// <summary>Server world identity and limits. Negotiated sea level.</summary>
+    /// <summary>Negotiated sea level.</summary>
     [ProtoMember(6)] public int SeaLevel { get; set; }
-    /// <summary>Server world identity and limits. Maximum distance in blocks.</summary>
+    /// <summary>Maximum distance in blocks.</summary>
     [ProtoMember(7)] public int MaxDistance { get; set; }
-    /// <summary>Server world identity and limits. Whether the peer accepted cancellation.</summary>
+    /// <summary>Whether the peer accepted cancellation.</summary>
     [ProtoMember(8)] public bool CanCancel { get; set; }
-    /// <summary>Server world identity and limits. Whether the peer accepted progressive tiles.</summary>
+    /// <summary>Whether the peer accepted progressive tiles.</summary>
     [ProtoMember(9)] public bool Progressive { get; set; }
 }
 
-/// <summary>Request or cancel one tile. Protobuf message.</summary>
+/// <summary>Request or cancel one tile.</summary>
 [ProtoContract]
 public class HorizonRequest
 {
-    /// <summary>Request one tile. Authoritative column corner.</summary>
+    /// <summary>Authoritative column corner.</summary>
     [ProtoMember(1)] public int X { get; set; }
-    /// <summary>Request one tile. Authoritative column corner.</summary>
+    /// <summary>Authoritative column corner.</summary>
     [ProtoMember(2)] public int Z { get; set; }
-    /// <summary>Request one tile. Requested source level.</summary>
+    /// <summary>Requested source level.</summary>
     [ProtoMember(3)] public int Level { get; set; }
-    /// <summary>Request one tile. Whether this message cancels one.</summary>
+    /// <summary>Whether this message cancels one.</summary>
     [ProtoMember(4)] public bool Cancel { get; set; }
-    /// <summary>Request one tile. Server-side generation without a catalogue slot or response.</summary>
+    /// <summary>Server-side generation without a catalogue slot or response.</summary>
     [ProtoMember(5)] public bool PreviewOnly { get; set; }
     /// <summary>Exact diagnostic revision being fetched; 0 applies any one-tile refresh.</summary>
     [ProtoMember(6)] public ulong Revision { get; set; }
 }
 
-/// <summary>Tile response retaining request identity and source level. Protobuf message.</summary>
+/// <summary>Tile response retaining request identity and source level.</summary>
 [ProtoContract]
 public class HorizonResponse
 {
-    /// <summary>Tile response retaining request identity and source level. Column corner in blocks.</summary>
+    /// <summary>Column corner in blocks.</summary>
     [ProtoMember(1)] public int X { get; set; }
-    /// <summary>Tile response retaining request identity and source level. Column corner in blocks.</summary>
+    /// <summary>Column corner in blocks.</summary>
     [ProtoMember(2)] public int Z { get; set; }
-    /// <summary>Tile response retaining request identity and source level. Source sample level.</summary>
+    /// <summary>Source sample level.</summary>
     [ProtoMember(3)] public int Level { get; set; }
     /// <summary>Compressed sample bytes.</summary>
     [ProtoMember(4)] public byte[] Data { get; set; } = Array.Empty<byte>();

@@ -85,7 +85,7 @@ public sealed class HorizonShadows : IDisposable
     /// <summary>Covers the whole range.</summary>
     public readonly Cascade Far = new(4, .01, .2, 12000);
     
-    /// <summary>Casters of the build in progress. Reused buffer.</summary>
+    /// <summary>Casters of the build in progress.</summary>
     public readonly List<TileKey> Casters = [];
     
     /// <summary>Camera position for the build in progress.</summary>

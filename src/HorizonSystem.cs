@@ -21,7 +21,7 @@ public sealed class HorizonSystem : ModSystem
     /// <summary>Load order among mod systems.</summary>
     public override double ExecuteOrder() => .8;
 
-    /// <summary>Register protocol messages identically on both sides without creating host state. Network channel.</summary>
+    /// <summary>Register protocol messages identically on both sides without creating host state.</summary>
     public override void Start(ICoreAPI api) =>
         HorizonProtocol.Register(api.Network.RegisterChannel(HorizonProtocol.Channel));
 
@@ -101,7 +101,7 @@ public sealed class HorizonSystem : ModSystem
                 .HandleWith(args => { var view = (string)args[0]; debugBoxes.Show(view is "queue" ? HorizonDebugView.Queue : view is "tiles" ? HorizonDebugView.Tiles : HorizonDebugView.Off); return TextCommandResult.Success(Lang.Get("aegishorizons:debug-" + view)); }).EndSubCommand();
     }
 
-    /// <summary>Persist settings and apply their acceptance ceilings. Validated limits.</summary>
+    /// <summary>Persist settings and apply their acceptance ceilings.</summary>
     void save()
     {
         // Validated again here so every path that persists, including the hotkey toggle, stores

@@ -9,7 +9,7 @@ using Vintagestory.GameContent;
 
 namespace BravaNix.Horizons;
 
-/// <summary>Short optional walkthrough for distant terrain. Tutorial component.</summary>
+/// <summary>Short optional walkthrough for distant terrain.</summary>
 public sealed class HorizonTutorial(ICoreClientAPI api, HorizonClient client) : TutorialBase(api, "tutorial-aegishorizons")
 {
     /// <summary>Client whose readiness decides the steps.</summary>
@@ -39,7 +39,7 @@ public sealed class HorizonTutorial(ICoreClientAPI api, HorizonClient client) : 
         if (steps.FirstOrDefault(step => !step.Complete) is HorizonTutorialStep step) step.Skipped = true;
     }
 
-    /// <summary>Create settings reminders or a pre-conditions failure step. Tutorial steps.</summary>
+    /// <summary>Create settings reminders or a pre-conditions failure step.</summary>
     protected override void initTutorialSteps()
     {
         // Cleared first so refreshes replace steps rather than appending.
@@ -59,7 +59,7 @@ public sealed class HorizonTutorial(ICoreClientAPI api, HorizonClient client) : 
     }
 }
 
-/// <summary>Display-only tutorial step recording a human skip. State serialized in progress.</summary>
+/// <summary>Display-only tutorial step recording a human skip.</summary>
 public sealed class HorizonTutorialStep : TutorialStepBase
 {
     readonly ICoreClientAPI capi;
@@ -99,16 +99,16 @@ public sealed class HorizonTutorialStep : TutorialStepBase
         return true;
     }
 
-    /// <summary>Complete this display-only step without awarding it again. Tutorial action.</summary>
+    /// <summary>Complete this display-only step without awarding it again.</summary>
     public override void Skip() => done = true;
 
-    /// <summary>Clear completion so the current step is eligible again. Tutorial progress.</summary>
+    /// <summary>Clear completion so the current step is eligible again.</summary>
     public override void Restart() => done = Skipped = false;
 
-    /// <summary>Restore completion from tutorial progress. Loaded object.</summary>
+    /// <summary>Restore completion from tutorial progress.</summary>
     public override void FromJson(JsonObject job) => done = job[code]["done"].AsBool();
 
-    /// <summary>Serialize this step state into the tutorial file. JSON object.</summary>
+    /// <summary>Serialize this step state into the tutorial file.</summary>
     public override void ToJson(JsonObject job)
     {
         // Only completed steps are written; incomplete ones leave no entry.
