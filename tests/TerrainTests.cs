@@ -40,33 +40,36 @@ public sealed class TerrainTests
     public void TileCacheServesASecondStartFromDiskAndRefreshesChangedTiles()
     {
         using var first = new TestGame();
-        first.Run( "run 6" );
         var folder = Path.Combine( first.Folder, "AegisHorizons", first.Session.Client.Heightmap.WorldId );
+        Dictionary<string, byte[]> levels0To3( string path ) => !Directory.Exists( path ) ? [] : Directory.GetFiles( path, "*.bin" ).Where( f => Regex.IsMatch( Path.GetFileName( f ), "^[0-3]_" ) ).ToDictionary( Path.GetFileName, File.ReadAllBytes );
+        TestGame.RunUntil( first.Session, () => levels0To3( folder ).Count > 0, 30 );
         // Levels 0-3 come as previews; in the main cache they were promoted once the server confirmed them unchanged.
         Assert.True( first.Session.Server.Horizons.Unchanged > 0 );
-        Dictionary<string, byte[]> levels0To3( string path ) => Directory.GetFiles( path, "*.bin" ).Where( f => Regex.IsMatch( Path.GetFileName( f ), "^[0-3]_" ) ).ToDictionary( Path.GetFileName, File.ReadAllBytes );
+        // Unloading waits for the promotions under way.
+        first.Session.Dispose();
         var previews = levels0To3( Path.Combine( folder, "preview" ) );
         var promoted = levels0To3( folder );
         Assert.NotEmpty( promoted );
         Assert.Empty( promoted.Keys.Intersect( previews.Keys ) );
-        first.Session.Dispose();
 
         var output = new StringWriter();
         using var second = new GameSession( Path.Combine( first.Folder, "world0.pgm" ), 32, first.Folder, [], output );
         for( int i = 0; i < 60 && !output.ToString().Contains( "ready" ); i++ ) foreach( var line in new[] { "run 0.1", "/aegishorizons" } ) second.Execute( line );
         // The server is held up, and changes its heightmap before it answers again.
-        second.Server.Enqueue( () => Thread.Sleep( 1500 ) );
+        second.Server.Enqueue( () => Thread.Sleep( 6000 ) );
         second.Execute( "world " + TestGame.WriteWorld( first.Folder, 20 ) );
         GlStandIn.Reset();
-        second.Execute( "run 1.2" );
+        TestGame.RunUntil( second, () => GlStandIn.Draws.Any( d => d.Key.Stage == "Opaque" && d.Value.Triangles > 0 ), 4 );
         second.Execute( "/aegishorizons" );
         Assert.Matches( @"ready; [1-9]\d* tiles", output.ToString().Split( '\n' ).Last( l => l.Contains( "ready" ) ) );
         Assert.Equal( 0, second.Server.Horizons.Served + second.Server.Horizons.Unchanged );
         Assert.Contains( GlStandIn.Draws, d => d.Key.Stage == "Opaque" && d.Value.Triangles > 0 );
-        // Previews ask for their upgrade with their revision; the changed world answers with new data, kept in the main cache.
-        second.Execute( "run 3" );
+        // Cached tiles ask again with their revision, previews for their upgrade and the rest as stale; the changed world answers with new data, kept in the main cache.
+        var cached = previews.Concat( promoted ).ToDictionary();
+        bool changed() => levels0To3( folder ).Any( p => cached.TryGetValue( p.Key, out var old ) && !old.SequenceEqual( p.Value ) );
+        TestGame.RunUntil( second, changed, 30 );
         Assert.True( second.Server.Horizons.Served > 0 );
-        Assert.Contains( levels0To3( folder ), p => previews.TryGetValue( p.Key, out var old ) && !old.SequenceEqual( p.Value ) );
+        Assert.True( changed() );
     }
 
     [Fact]

@@ -42,6 +42,13 @@ public sealed class TestGame : IDisposable
         return Output.ToString()[start..];
     }
 
+    /// <summary>Runs a session in short steps until done holds or the seconds have passed.</summary>
+    public static void RunUntil( GameSession session, Func<bool> done, double seconds )
+    {
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        while( !done() && watch.Elapsed.TotalSeconds < seconds ) session.Execute( "run 0.2" );
+    }
+
     public void Dispose()
     {
         Session.Dispose();
