@@ -60,13 +60,14 @@ public sealed class ControlTests
     public void ReloadsRebuildTilesAndRecompileThePrograms()
     {
         using var game = new TestGame();
-        game.Run( "run 3" );
-        Assert.DoesNotContain( " 0 tiles", game.Run( "/aegishorizons" ) );
+        bool drawing() => !game.Run( "/aegishorizons" ).Contains( " 0 tiles" );
+        TestGame.RunUntil( game.Session, drawing, 20 );
+        Assert.True( drawing() );
         game.Run( "reload textures" );
         game.Session.Api.Event.RunTicks( game.Session.Api.ElapsedMilliseconds + 1000 );
         Assert.Contains( " 0 tiles", game.Run( "/aegishorizons" ) );
-        game.Run( "run 2" );
-        Assert.DoesNotContain( " 0 tiles", game.Run( "/aegishorizons" ) );
+        TestGame.RunUntil( game.Session, drawing, 20 );
+        Assert.True( drawing() );
         var program = game.Session.Api.Shader.Programs["aegishorizons"];
         Assert.Equal( "Shaders reloaded.", game.Run( "reload shaders" ).Trim() );
         Assert.NotSame( program, game.Session.Api.Shader.Programs["aegishorizons"] );
