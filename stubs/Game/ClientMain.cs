@@ -45,7 +45,8 @@ namespace Vintagestory.Client.NoObf
         public AmbientManager Ambient { get; } = new();
         public ChatCommandApi ChatCommands { get; } = new();
         public GuiApi Gui { get; } = new();
-        public long ElapsedMilliseconds => clock.ElapsedMilliseconds;
+        /// <summary>Counted from the game's launch: the menus and the world's loading have taken some seconds before a session joins.</summary>
+        public long ElapsedMilliseconds => 5000 + clock.ElapsedMilliseconds;
 
         public T LoadModConfig<T>(string filename)
         {
